@@ -96,7 +96,7 @@ public static class Echap
         try
         {
             // Échap en attente dans la file : on le retire et on lève le signal.
-            if (PeekMessage(out var msg, IntPtr.Zero, WM_KEYDOWN, WM_KEYUP, PM_NOREMOVE) && msg.wParam.ToUInt32() == VK_ESCAPE)
+            if (PeekMessage(out var msg, IntPtr.Zero, WM_KEYDOWN, WM_KEYUP, PM_NOREMOVE) && (uint)msg.wParam == VK_ESCAPE)
             {
                 // Using the same message number as both bounds removes just that kind of message.
                 PeekMessage(out _, IntPtr.Zero, msg.message, msg.message, PM_REMOVE);

@@ -177,7 +177,7 @@ namespace BellaVel.Assistant
 				// A SelectedIndex of -1 occurs when Remplir leaves an unknown, unconfirmed unit
 				// unselected.
 				if (remplissage || cbUnite.SelectedIndex < 0) return;
-				double u = Propositions.Unites[cbUnite.SelectedIndex].metres;
+				double u = Propositions.Unites[cbUnite.SelectedIndex].facteur;
 				// VerifierUnite returns null for an acceptable unit and a message otherwise.
 				string alerte = p.VerifierUnite(u);
 				if (alerte != null)
@@ -189,7 +189,7 @@ namespace BellaVel.Assistant
 					// so this handler does not run again. If p.U matches no entry, FindIndex gives
 					// -1 and the combo is left empty.
 					remplissage = true;
-					cbUnite.SelectedIndex = Array.FindIndex(Propositions.Unites, x => Math.Abs(x.metres - p.U) < 1e-12);
+					cbUnite.SelectedIndex = Array.FindIndex(Propositions.Unites, x => Math.Abs(x.facteur - p.U) < 1e-12);
 					remplissage = false;
 					return;
 				}
@@ -233,7 +233,7 @@ namespace BellaVel.Assistant
 			remplissage = true;
 			// Units are matched on their metre value with a 1e-12 tolerance; FindIndex gives -1
 			// when no unit matches.
-			int iU = Array.FindIndex(Propositions.Unites, x => Math.Abs(x.metres - p.U) < 1e-12);
+			int iU = Array.FindIndex(Propositions.Unites, x => Math.Abs(x.facteur - p.U) < 1e-12);
 			// An unknown, unconfirmed unit leaves the combo empty so the user has to pick one.
 			// Enregistrer refuses to save while SelectedIndex is -1.
 			cbUnite.SelectedIndex = (p.UniteConfiance == "inconnue" && !p.UniteConfirmee) ? -1 : iU;

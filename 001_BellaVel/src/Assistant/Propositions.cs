@@ -1245,3 +1245,9 @@ public class Propositions
         }
     }
 }
+
+/// <summary>net48 : KeyValuePair n'a pas de Deconstruct, que les boucles foreach (var (cle, valeur) in …) demandent.</summary>
+internal static class Paires
+{
+    public static void Deconstruct<TCle, TValeur>(this KeyValuePair<TCle, TValeur> p, out TCle cle, out TValeur valeur) { cle = p.Key; valeur = p.Value; }
+}

@@ -376,7 +376,7 @@ namespace BellaVel.Commandes
 			Rapport(doc, $"=== BellaVel PROFIL · {DateTime.Now:s} · refusé\n" + Constructeur.CompteRendu(p) + message + "\n");
 		}
 
-		private static void Rapport(Document doc, string texte)
+		internal static void Rapport(Document doc, string texte)
 		{
 			string chemin = CmdRegistre.Chemin(doc.Database, "_bellavel_rapport.txt");
 			// The report is appended as UTF-8 without a byte-order mark; a failure is only

@@ -61,7 +61,7 @@ namespace BellaVel.Commandes
             {
                 profil = ProfilSite.Charger(cheminProfil);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 ed.WriteMessage($"\nBellaVel : profil illisible ({ex.Message}).");
                 return false;
@@ -127,7 +127,7 @@ namespace BellaVel.Commandes
             {
                 profil.Enregistrer(cheminProfil);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 ed.WriteMessage($"\nBellaVel : profil non enregistré ({ex.Message}).");
                 return false;

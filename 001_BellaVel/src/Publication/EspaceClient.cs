@@ -26,7 +26,7 @@ public class EspaceClient
 {
     /// <summary>Le projet partagé. La clé publique est faite pour être visible ;
     /// la sécurité repose sur les droits, pas sur le secret de la clé.</summary>
-    public const string Url = "https://projet-espace.supabase.example";
+    public static readonly string Url = Environment.GetEnvironmentVariable("BELLAVEL_URL") ?? "https://projet-espace.supabase.example";
     public const string ClePublique = "VOTRE_CLE_PUBLIQUE";
     public const string Portail = "https://espace.portail.example";
 
@@ -68,6 +68,9 @@ public class EspaceClient
     private DateTime expire = DateTime.MinValue;
     public string Email { get; private set; } = "";
     public string UserId { get; private set; } = "";
+
+    /// <summary>Sans réseau : un client dont l'email est le dernier compte connu sur ce poste.</summary>
+    public static EspaceClient Charger() => new() { Email = Licence.Lire()?.Email ?? "" };
 
     /// <summary>Session gardée d'une fois sur l'autre, à côté des autres réglages
     /// BellaVel : sans ça, chaque démarrage redemandait la connexion.
@@ -273,7 +276,7 @@ public class EspaceClient
             req.Content.Headers.ContentType = new MediaTypeHeaderValue("text/html") { CharSet = "utf-8" };
             using var rep = await http.SendAsync(req, ct);
             if (!rep.IsSuccessStatusCode)
-                throw new InvalidOperationException("dépôt du fichier refusé : " + Erreur(await rep.Content.ReadAsStringAsync(ct), rep));
+                throw new InvalidOperationException("dépôt du fichier refusé : " + Erreur(await rep.Content.ReadAsStringAsync(), rep));
         }
 
         var confirme = await Appel(HttpMethod.Post, "/rest/v1/rpc/confirmer_publication",
@@ -384,7 +387,7 @@ public class EspaceClient
             // A 404 or 400 from storage does not stop the deletion, so files that are already gone
             // are skipped; any other failure throws before the plan row is touched.
             if (!rep.IsSuccessStatusCode && rep.StatusCode != HttpStatusCode.NotFound && rep.StatusCode != HttpStatusCode.BadRequest)
-                throw new InvalidOperationException("suppression du fichier refusée : " + Erreur(await rep.Content.ReadAsStringAsync(ct), rep));
+                throw new InvalidOperationException("suppression du fichier refusée : " + Erreur(await rep.Content.ReadAsStringAsync(), rep));
         }
         // return=representation makes the server send back the deleted rows; an empty array means
         // nothing was deleted and is reported as missing admin rights.
@@ -421,7 +424,7 @@ public class EspaceClient
         if (corps is not null)
             req.Content = new StringContent(corps.ToJsonString(), Encoding.UTF8, "application/json");
         using var rep = await http.SendAsync(req, ct);
-        string texte = await rep.Content.ReadAsStringAsync(ct);
+        string texte = await rep.Content.ReadAsStringAsync();
         if (!rep.IsSuccessStatusCode)
             throw new ErreurServeur((int)rep.StatusCode, Erreur(texte, rep));
         // A blank response body returns null, which callers read as no rows.

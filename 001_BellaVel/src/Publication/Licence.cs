@@ -89,7 +89,7 @@ namespace BellaVel.Publication
                     File.ReadAllBytes(Fichier), System.Text.Encoding.UTF8.GetBytes("BellaVel-licence"),
                     DataProtectionScope.CurrentUser));
             }
-            catch (Exception) { return null; }
+            catch (System.Exception) { return null; }
         }
 
         static void Ecrire(Etat e)
@@ -102,7 +102,7 @@ namespace BellaVel.Publication
                 File.WriteAllBytes(Fichier, ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(e),
                     System.Text.Encoding.UTF8.GetBytes("BellaVel-licence"), DataProtectionScope.CurrentUser));
             }
-            catch (Exception) { }
+            catch (System.Exception) { }
         }
 
         /// <summary>Déconnexion de BellaVel sur ce poste (la session du portail en ligne n'est pas touchée).</summary>
@@ -110,7 +110,7 @@ namespace BellaVel.Publication
         {
             // Removes only the local cache; the next Verifier finds no state and refreshes from
             // the server.
-            try { if (File.Exists(Fichier)) File.Delete(Fichier); } catch (Exception) { }
+            try { if (File.Exists(Fichier)) File.Delete(Fichier); } catch (System.Exception) { }
         }
 
         /// <summary>Rafraîchit le droit depuis le serveur ; lève si impossible (pas de réseau), null sans session enregistrée.</summary>
@@ -128,8 +128,8 @@ namespace BellaVel.Publication
             // A signed-in account without a licence is stored as inactive with plan "aucune", so
             // Valide is false and Verifier goes on to the dialog.
             var e = mine == null ? new Etat { Email = client.Email, Active = false, Formule = "aucune", VerifieLe = DateTime.UtcNow }
-                : new Etat { Email = client.Email, Espace = mine.Value.espace, Formule = mine.Value.formule,
-                             Fin = mine.Value.fin, Active = mine.Value.active, VerifieLe = DateTime.UtcNow };
+                : new Etat { Email = client.Email, Espace = mine.Value.Espace, Formule = mine.Value.Formule,
+                             Fin = mine.Value.Fin, Active = mine.Value.Active, VerifieLe = DateTime.UtcNow };
             // Each successful refresh rewrites the cache and resets VerifieLe, which restarts both
             // the 24-hour trust window and the 7-day offline window.
             Ecrire(e);
@@ -149,7 +149,7 @@ namespace BellaVel.Publication
             // Reached when the cache is missing, invalid or older than 24 hours; a null result (no
             // session) replaces even a cached state.
             try { e = Actualiser(); }
-            catch (Exception)
+            catch (System.Exception)
             {
                 // hors ligne : cache récent, ou grâce sur la fin de période (7 j)
                 if (e?.Valide == true && (DateTime.UtcNow - e.VerifieLe).TotalDays <= 7) { Rappel(ed, e); return true; }

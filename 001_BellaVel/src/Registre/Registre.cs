@@ -7,7 +7,7 @@
 namespace BellaVel.Registre;
 
 /// <summary>Suite à donner à des copies d'un même équipement.</summary>
-public enum ResolutionCopies { Laisser, NouvelEquipement, RepresentationSupplementaire }
+public enum ResolutionCopies { Laisser, Signaler = Laisser, NouvelEquipement, RepresentationSupplementaire }
 
 /// <summary>
 /// Schéma des fiches d'équipement et de local du registre.

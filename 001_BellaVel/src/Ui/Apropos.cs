@@ -58,7 +58,7 @@ public static class Contact
         // mailto and tel links all use this one call. Without it, Process.Start would try to run
         // the string as an executable.
         try { Process.Start(new ProcessStartInfo(lien) { UseShellExecute = true }); }
-        catch (Exception) { /* le lien reste visible et recopiable dans la fenêtre */ }
+        catch (System.Exception) { /* le lien reste visible et recopiable dans la fenêtre */ }
     }
 }
 
@@ -203,7 +203,7 @@ public class Demarrage : IExtensionApplication
     {
         // accoreconsole : sans fenêtre, pas de ruban.
         if (Process.GetCurrentProcess().ProcessName.Equals("accoreconsole", StringComparison.OrdinalIgnoreCase)) return;
-        try { Brancher(); } catch (Exception) { }   // un onglet manquant ne doit jamais bloquer le démarrage
+        try { Brancher(); } catch (System.Exception) { }   // un onglet manquant ne doit jamais bloquer le démarrage
     }
 
     /// <summary>
@@ -236,7 +236,7 @@ internal static partial class Ruban
         // that throws is not retried on each later Idle.
         if (ComponentManager.Ribbon is null) return;
         Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= AuRepos;
-        try { Construire(); } catch (Exception) { }
+        try { Construire(); } catch (System.Exception) { }
     }
 
     private static void Construire()
