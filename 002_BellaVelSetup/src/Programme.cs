@@ -50,7 +50,6 @@ internal static class Programme
         }
 
         Application.EnableVisualStyles();
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         Application.SetCompatibleTextRenderingDefault(false);
         // In window mode the exit code is always 0, whatever the outcome.
         Application.Run(new Fenetre(desinstaller));
@@ -131,7 +130,7 @@ internal static class Programme
 
         // Copie stable du setup (hors bundle), pour que la désinstallation fonctionne même si l'installeur d'origine a disparu.
         Directory.CreateDirectory(DossierLocal);
-        var moi = Environment.ProcessPath;
+        var moi = Assembly.GetExecutingAssembly().Location;
         // When the process already runs from the stable copy, the copy is skipped, since a file
         // cannot be copied onto itself.
         if (moi != null && !string.Equals(Path.GetFullPath(moi), Path.GetFullPath(CopieSetup), StringComparison.OrdinalIgnoreCase))
@@ -171,10 +170,11 @@ internal static class Programme
 
         Registry.CurrentUser.DeleteSubKeyTree(CleDesinstallation, throwOnMissingSubKey: false);
 
-        var moi = Environment.ProcessPath;
+        var moi = Assembly.GetExecutingAssembly().Location;
         // A running executable cannot delete itself. The ping makes a hidden shell wait about two
         // seconds before deleting it. rmdir without /s removes the folder only if it is empty.
-        if (moi != null && string.Equals(Path.GetFullPath(moi), Path.GetFullPath(CopieSetup), StringComparison.OrdinalIgnoreCase))
+        // Only on Windows: elsewhere (Mono) the running file is simply deleted below.
+        if (moi != null && Environment.OSVersion.Platform == PlatformID.Win32NT && string.Equals(Path.GetFullPath(moi), Path.GetFullPath(CopieSetup), StringComparison.OrdinalIgnoreCase))
         {
             // La copie locale se supprime elle-même une fois ce processus refermé.
             Process.Start(new ProcessStartInfo("cmd.exe", $"/c ping -n 3 127.0.0.1 >nul & del /q \"{CopieSetup}\" & rmdir \"{DossierLocal}\"")

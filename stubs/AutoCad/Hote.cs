@@ -41,6 +41,17 @@ public static class Hote
         if (Process.GetCurrentProcess().ProcessName.Equals("accoreconsole", StringComparison.OrdinalIgnoreCase))
         { Console.Error.WriteLine("acad : ce programme ne se lance pas sous le nom accoreconsole."); return 1; }
         if (args.Length == 0) { Console.Error.WriteLine("usage : mono acad.exe <plan>.dwg [<script>.scr]"); return 1; }
+        // Sous Mono, les autres processus voient « mono-sgen » : l'hôte se relance par une copie de mono
+        // nommée acad, pour être vu sous le nom d'AutoCAD (l'installeur le cherche sous ce nom).
+        var mono = Process.GetCurrentProcess().MainModule.FileName;
+        if (Path.GetFileNameWithoutExtension(mono) != "acad")
+        {
+            var acad = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "acad");
+            if (!File.Exists(acad)) File.Copy(mono, acad);
+            using var p = Process.Start(new ProcessStartInfo(acad, string.Join(" ", args.Prepend(Assembly.GetEntryAssembly().Location).Select(a => $"\"{a}\""))) { UseShellExecute = false });
+            p.WaitForExit();
+            return p.ExitCode;
+        }
         ChargerBundles();
         Ouvrir(args[0]);
         ComponentManager.Ribbon = new RibbonControl();

@@ -88,6 +88,11 @@ namespace BellaVel.Commandes
         {
             // Does nothing when the licence check fails.
             if (!BellaVel.Publication.Licence.Verifier()) return;
+            Executer();
+        }
+
+        internal void Executer()
+        {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
             Database bd = doc.Database;

@@ -64,7 +64,7 @@ public class CmdLocal {
     /// Validates the profile, obtains a reading of the drawing and builds the tracer, then loops on
     /// clicks until Enter or Escape. It finishes by printing and appending the report.
     /// </summary>
-    private void Executer() {
+    internal void Executer() {
         var doc = AcadApp.DocumentManager.MdiActiveDocument;
         var ed = doc.Editor;
         var db = doc.Database;

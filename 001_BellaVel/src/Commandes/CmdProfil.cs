@@ -70,7 +70,7 @@ namespace BellaVel.Commandes
 			finally { Echap.Terminer(); }
 		}
 
-		private void Executer()
+		internal void Executer()
 		{
 			Document doc = Application.DocumentManager.MdiActiveDocument;
 			Editor ed = doc.Editor;

@@ -39,6 +39,11 @@ namespace BellaVel.Commandes
         public void Sensible()
         {
             if (!Publication.Licence.Verifier()) return;
+            Executer();
+        }
+
+        internal void Executer()
+        {
             var doc = AcApp.DocumentManager.MdiActiveDocument;
             var cheminProfil = CmdRegistre.Chemin(doc.Database, "_profil.json");
             if (!File.Exists(cheminProfil))
@@ -105,7 +110,8 @@ namespace BellaVel.Commandes
             {
                 // script (CMDACTIVE) : la mémoire est alimentée sans ouvrir la fenêtre
                 coches = candidats.Where(c => c.Coche).ToList();
-                decoches = new List<CandidatSensible>();
+                // Comme « Valider » sans rien changer : ce qui était écarté le reste.
+                decoches = candidats.Where(c => !c.Coche).ToList();
                 qui = "script : propositions acceptées";
             }
             else

@@ -61,7 +61,7 @@ namespace BellaVel.Commandes
         {
             // best-effort : un rapport manquant ne doit jamais faire échouer une commande
             try { File.AppendAllText(CmdRegistre.Chemin(db, "_bellavel_rapport.txt"), texte + Environment.NewLine, new UTF8Encoding(false)); }
-            catch (Exception) { }
+            catch (System.Exception) { }
         }
 
         [CommandMethod("NC_RETIRER", CommandFlags.Modal)]
@@ -124,7 +124,7 @@ namespace BellaVel.Commandes
                 // The report line is written only after SupprimerPages returned without throwing.
                 Rapport(db, $"=== BellaVel RETRAIT · {DateTime.Now:s} · espace {espace.Nom} · {plan.Nom} · {plan.Chemins.Count} version(s)");
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 // An AggregateException is reduced to its inner exception so the user sees the
                 // underlying message; other exceptions are shown as they are.
@@ -177,7 +177,7 @@ namespace BellaVel.Commandes
                     .Where(f => f.EndsWith(SuffixePage, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(f => f).ToList();
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 ed.WriteMessage("\nBellaVel : lecture du dossier impossible : " + ex.Message);
                 return;
@@ -212,7 +212,7 @@ namespace BellaVel.Commandes
             foreach (var p in pages)
             {
                 try { FileSystem.DeleteFile(p, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin); ok++; }
-                catch (Exception ex) { echecs.Add(Path.GetFileName(p) + " (" + ex.Message + ")"); }
+                catch (System.Exception ex) { echecs.Add(Path.GetFileName(p) + " (" + ex.Message + ")"); }
             }
 
             // At most five failures are named in the message; the report line below only keeps the

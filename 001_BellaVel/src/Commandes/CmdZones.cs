@@ -234,7 +234,7 @@ public class CmdZones
     }
 
     /// <summary>Invocation de l'outil sur le plan actif, fenêtre modeless non bloquante</summary>
-    private void ClasserZonesInterne()
+    internal void ClasserZonesInterne()
     {
         Autodesk.AutoCAD.ApplicationServices.Document doc = Application.DocumentManager.MdiActiveDocument;
         Editor ed = doc.Editor;
@@ -249,8 +249,9 @@ public class CmdZones
             List<CalqueCandidat> candidats = Candidats(db, profil);
             foreach (CalqueCandidat c in candidats) auto.AppendLine($"ZONES_CANDIDAT calque={c.Calque} deja={c.DejaType} propose={c.Propose}");
             // Automatic mode only classifies layers that have no type yet and for which a type is
-            // proposed; layers already classified keep their type.
-            foreach (CalqueCandidat c in candidats.Where(c => c.DejaType == "" && c.Propose != ""))
+            // proposed; layers already classified keep their type, and ignored layers stay ignored.
+            foreach (CalqueCandidat c in candidats.Where(c => c.DejaType == "" && c.Propose != ""
+                && profil.Zones?.Ignores.Contains(c.Calque, StringComparer.OrdinalIgnoreCase) != true))
             {
                 Classer(profil, c.Calque, c.Propose);
                 auto.AppendLine($"ZONES_CLASSEMENT calque={c.Calque} type={c.Propose} zones={c.NbZones} locaux={c.NbLocauxContenus} noms={string.Join("|", c.Noms)}");
@@ -296,7 +297,7 @@ public class CmdZones
         }
     }
 
-    private void CreerZoneInterne()
+    internal void CreerZoneInterne()
     {
         Autodesk.AutoCAD.ApplicationServices.Document doc = Application.DocumentManager.MdiActiveDocument;
         Editor ed = doc.Editor;
@@ -457,7 +458,7 @@ public class CmdZones
         }
     }
 
-    private void EcrireEtiquettesInterne()
+    internal void EcrireEtiquettesInterne()
     {
         Autodesk.AutoCAD.ApplicationServices.Document doc = Application.DocumentManager.MdiActiveDocument;
         Editor ed = doc.Editor;
