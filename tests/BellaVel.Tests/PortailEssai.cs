@@ -10,6 +10,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using BellaVel.Commandes;
@@ -69,11 +70,17 @@ public sealed class PortailEssai : IDisposable, ICollectionFixture<PortailEssai>
     public static Task Connecter(string email, string mdp) => new EspaceClient().Connecter(email, mdp, CancellationToken.None);
 
     /// <summary>
-    /// Drives the windows the code under test opens: each step runs on a timer tick of the UI thread
+    /// Drives the windows the code under test opens: each step runs on a timer tick of this thread
     /// until it returns true, then the next one. Dispose stops it; past a minute every window closes.
+    /// Mono's WindowsFormsSynchronizationContext posts every await's continuation to one control,
+    /// made once by the first thread that made a control; xunit runs tests on varied threads, so the
+    /// context is given a control made on this one.
     /// </summary>
     public static IDisposable Piloter(params Func<bool>[] etapes)
     {
+        var ici = new Control();
+        ici.CreateControl();
+        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, ici);
         int i = 0;
         var debut = DateTime.Now;
         var minuterie = new System.Windows.Forms.Timer { Interval = 50 };

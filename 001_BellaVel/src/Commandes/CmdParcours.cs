@@ -36,7 +36,7 @@ namespace BellaVel.Commandes
         ///   en interactif, profil rangé à côté du plan -> utilisé tel quel ; sinon choisi dans une boîte de dialogue ;
         ///   hors interactif (script, accoreconsole) -> demandé en ligne de commande, Entrée = profil du plan.
         /// Sans profil existant, rien n'est fait.</summary>
-        private static string ChoisirProfil(Editor ed, Database db, bool interactif)
+        internal static string ChoisirProfil(Editor ed, Database db, bool interactif)
         {
             // The profile beside the drawing is found through the same CmdRegistre.Chemin rule as
             // the page. Whether it exists decides both the interactive shortcut and the default

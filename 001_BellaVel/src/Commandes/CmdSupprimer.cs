@@ -34,8 +34,7 @@ namespace BellaVel.Commandes
     public class CmdSupprimer
     {
         /// <summary>
-        /// Used both as the search pattern and as the exact case-insensitive suffix each found file
-        /// must end with.
+        /// The exact case-insensitive suffix each found file must end with.
         /// </summary>
         private const string SuffixePage = "_bellavel.html";
 
@@ -170,9 +169,10 @@ namespace BellaVel.Commandes
             List<string> pages;
             try
             {
-                // The EndsWith filter keeps only names that really end with the suffix, and
-                // sorting fixes one order for both the preview and the deletion.
-                pages = Directory.EnumerateFiles(dossier, "*" + SuffixePage,
+                // The EndsWith filter keeps only names that really end with the suffix, in any case
+                // (a search pattern would be case-sensitive under Mono), and sorting fixes one order
+                // for both the preview and the deletion.
+                pages = Directory.EnumerateFiles(dossier, "*",
                         sous ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly)
                     .Where(f => f.EndsWith(SuffixePage, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(f => f).ToList();

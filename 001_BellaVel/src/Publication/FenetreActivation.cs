@@ -108,29 +108,29 @@ namespace BellaVel.Publication
 
         // panneau connexion, panneau publication (un seul visible à la fois)
         private readonly Panel pConnexion = new(), pPublier = new();
-        private readonly TextBox tEmail = new(), tMdp = new();
-        private readonly Button bConnexion = new() { Text = "Se connecter", BackColor = Color.FromArgb(138, 90, 45), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Height = 30 };
+        internal readonly TextBox tEmail = new(), tMdp = new();
+        internal readonly Button bConnexion = new() { Text = "Se connecter", BackColor = Color.FromArgb(138, 90, 45), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Height = 30 };
         private readonly LinkLabel lCreer = new() { Text = "Créer un compte sur le portail", AutoSize = true };
         private readonly LinkLabel lOubli = new() { Text = "Mot de passe oublié", AutoSize = true };
         /// <summary>
         /// Sign-in status, written by Etape and by the sign-out link.
         /// </summary>
-        private readonly Label lConnexion = new() { ForeColor = Color.Firebrick, AutoSize = false };
+        internal readonly Label lConnexion = new() { ForeColor = Color.Firebrick, AutoSize = false };
         private readonly Label lCompte = new() { Text = "", AutoSize = false };
         private readonly LinkLabel lDeconnexion = new() { Text = "Changer de compte", AutoSize = true };
-        private readonly ComboBox cEspace = new() { DropDownStyle = ComboBoxStyle.DropDownList };
-        private readonly TextBox tSite = new(), tBatiment = new(), tNiveau = new(), tTitre = new();
+        internal readonly ComboBox cEspace = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+        internal readonly TextBox tSite = new(), tBatiment = new(), tNiveau = new(), tTitre = new();
         private readonly ComboBox cMetier = new();
-        private readonly Button bPublier = new() { Text = "Publier sur l'espace", BackColor = Color.FromArgb(138, 90, 45), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Height = 34 };
+        internal readonly Button bPublier = new() { Text = "Publier sur l'espace", BackColor = Color.FromArgb(138, 90, 45), ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Height = 34 };
         private readonly Button bFermer = new() { Text = "Fermer", Height = 34 };
         private readonly Button bPortail = new() { Text = "Portail en ligne", FlatStyle = FlatStyle.Flat, ForeColor = Color.FromArgb(138, 90, 45), Height = 24, Width = 160 };
         /// <summary>
         /// Publication status: either Etape's result or the hint from Indiquer.
         /// </summary>
-        private readonly Label lPublier = new() { ForeColor = Color.DimGray, AutoSize = false };
+        internal readonly Label lPublier = new() { ForeColor = Color.DimGray, AutoSize = false };
 
         /// <summary>
-        /// Set only when the server reports success, from the message it returns.
+        /// Set only when the server reports success: the published plan's link.
         /// </summary>
         public string? Publie { get; private set; }                       // URL du plan publié
         public Commandes.MemoirePublication? Choix { get; private set; }  // pour mémoire du poste
@@ -380,7 +380,7 @@ namespace BellaVel.Publication
                     Commandes.CmdParcours.DerniereVignette, tBatiment.Text.Trim(), metier);
                 // Publie and Choix are set only on success, with the same trimmed values that were
                 // sent.
-                if (res.Ok) { Publie = res.Message;
+                if (res.Ok) { Publie = res.Lien;
                     Choix = new Commandes.MemoirePublication { Espace = esp.Id,
                         Site = tSite.Text.Trim(), Batiment = tBatiment.Text.Trim(), Niveau = tNiveau.Text.Trim(), Metier = metier, Titre = tTitre.Text.Trim() }; }
                 return res.Message;
