@@ -470,7 +470,7 @@ public class CmdLocal {
     /// Reads the first number in the text, accepting a comma decimal. "12,50 m²" gives 12.5, and
     /// text without digits gives null.
     /// </summary>
-    private static double? Nombre(string texte) {
+    internal static double? Nombre(string texte) {
         var m = Regex.Match(texte ?? "", @"\d+(?:[.,]\d+)?");
         return m.Success && double.TryParse(m.Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;
     }

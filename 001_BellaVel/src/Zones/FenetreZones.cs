@@ -102,8 +102,7 @@ public class FenetreZones : Form
     private static string? Code(DataGridViewRow l) => l.Cells["type"].Value as string is { } v && v != SansType
         ? v == Ignorer ? null : v.Split(' ')[0] : "";
 
-    private bool Sensible(string code) => profil.Zones?.Types.FirstOrDefault(t => t.Code.Equals(code, StringComparison.OrdinalIgnoreCase))?.Sensible
-        ?? Catalogue.ParCode(code)?.Sensible ?? false;
+    private bool Sensible(string code) => LecteurZones.TypeSensible(code, profil);
 
     /// <summary>Applique le choix de chaque calque au profil, puis l'enregistre.</summary>
     private void Enregistrer()

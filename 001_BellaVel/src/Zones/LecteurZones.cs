@@ -306,6 +306,11 @@ public class LecteurZones
         profil?.Zones?.Types.FirstOrDefault(t => t.Code.Equals(code, StringComparison.OrdinalIgnoreCase))?.Nom
         ?? Catalogue.ParCode(code)?.Nom ?? code;
 
+    /// <summary>Type tenu hors de la page : selon le profil, à défaut selon le catalogue.</summary>
+    public static bool TypeSensible(string code, ProfilSite profil) =>
+        profil?.Zones?.Types.FirstOrDefault(t => t.Code.Equals(code, StringComparison.OrdinalIgnoreCase))?.Sensible
+        ?? Catalogue.ParCode(code)?.Sensible ?? false;
+
     /// <summary>
     /// The stored type is upper-cased; a stored name is set here, so Nommer skips those zones.
     /// </summary>
