@@ -50,4 +50,25 @@ public class LocauxTests
         Assert.Contains("ce local a déjà un contour", e.Sortie);
         Assert.Contains("LOCAUX traces=1 echecs=2 deja=1 ecarts_surface=0 etiquettes=1", e.Sortie);
     }
+
+    [Fact]
+    public void CodeLuSurUneEtiquetteOuLeNomPrecedeLeNumero()
+    {
+        using var e = new Essai("locaux.dwg");
+        ProfilTests.Profil(e, "m", "", "", "");
+        var db = e.Doc.Database;
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+            var b = new BlockReference(new(18.5, 3.5, 0), ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))["ETIQ"]);
+            ms.AppendEntity(b);
+            foreach (var (tag, texte) in new[] { ("NOM", "LOCAL TECHNIQUE"), ("NUMERO", "L105"), ("SURFACE", "20,00 m²") })
+                b.AttributeCollection.AppendAttribute(new AttributeReference { Tag = tag, TextString = texte });
+            tr.Commit();
+        }
+        Hote.Saisir("19,2.7", "");
+        new CmdLocal().Executer();
+        Assert.Contains("local L105 tracé", e.Sortie);
+        Assert.Contains("code=L105", File.ReadAllText(e.Fichier("_bellavel_rapport.txt")));
+    }
 }

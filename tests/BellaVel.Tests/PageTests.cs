@@ -16,7 +16,7 @@ namespace BellaVel.Tests;
 public class PageTests
 {
     /// <summary>Le plan d'essai, son profil (NC_PROFIL en ligne de commande) et ses éléments sensibles revus.</summary>
-    private static Essai Plan()
+    internal static Essai Plan()
     {
         var e = new Essai("parcours.dwg", true, "m", "", "", "");
         new CmdProfil().Executer();

@@ -92,10 +92,15 @@ public class ProfilTests
         var f = Application.OpenForms.OfType<Fenetre>().Single();
         Assert.True(f.Visible && !f.Modal);
         Assert.Equal(5, Tous(f).OfType<TabControl>().Single().TabPages.Count);
+        // PORTES décoché reste décoché quand le calque des contours change (deux recalculs).
+        Tous(f).OfType<DataGridView>().SelectMany(g => g.Rows.Cast<DataGridViewRow>()).Single(r => (r.Tag as LigneBati)?.Calque == "PORTES").Cells["ret"].Value = false;
+        var contours = Tous(f).OfType<ComboBox>().Single(c => c.Items.Contains("(aucun : pas de locaux)"));
+        contours.SelectedIndex = 0;
+        contours.SelectedIndex = 1;
         AvecFenetres(() => Bouton(f, "Enregistrer").PerformClick(), b => Bouton(b, "OK").PerformClick());
         Assert.True(f.IsDisposed);
         var p = ProfilSite.Charger(e.Fichier("_profil.json"));
-        Assert.Equal(("fenêtre", 2, "LOCAUX"), (p.Origine.Mode, p.Bati.Calques.Count, p.Locaux.CalqueContours));
+        Assert.Equal(("fenêtre", "MURS", "LOCAUX"), (p.Origine.Mode, string.Join(",", p.Bati.Calques), p.Locaux.CalqueContours));
 
         // Rouvert sans changement du dessin : la lecture est reprise ; « Relire » ferme et relance la commande, qui relit.
         new CmdProfil().Executer();

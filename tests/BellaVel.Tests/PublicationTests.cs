@@ -86,7 +86,7 @@ public class PublicationTests
         Assert.Contains(textes, t => t.StartsWith("Publié dans l'espace « Atelier Sud » : Site Q · R+2 · Architecture, version V2."));
         Assert.Contains("Voir en ligne", textes);
         Assert.Equal("atelier-sud", prefere);
-        Assert.EndsWith("BellaVel : rien n'est publié.", e.Sortie);
+        Assert.DoesNotContain("rien n'est publié", e.Sortie);
         Assert.Equal(2, File.ReadAllLines(e.Fichier("_bellavel_rapport.txt")).Count(l => l.StartsWith("=== BellaVel PUBLICATION")));
     }
 

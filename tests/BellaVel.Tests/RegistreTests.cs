@@ -113,6 +113,15 @@ public class RegistreTests
     }
 
     [Fact]
+    public void AnalyseApresLaPageSansDivergence()
+    {
+        using var e = PageTests.Plan();
+        Assert.NotNull(CmdParcours.GenererPage(e.Doc, e.Fichier("_profil.json"), out _));
+        Lancer(CmdRegistre.Analyser, "EXTINCTEUR,CAMERA");
+        Assert.DoesNotContain("DIVERGENCE", e.Sortie);
+    }
+
+    [Fact]
     public void CopiesTrancheesDansLesDeuxSens()
     {
         using var e = new Essai("registre.dwg");

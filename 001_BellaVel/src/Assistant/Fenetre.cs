@@ -4,8 +4,9 @@
  * header, five tabs and the bottom buttons, attaches the event handlers, then calls Remplir, which
  * copies the proposal into the controls. Changing the unit or the contour layer goes through
  * Recalculer: LireGrilles writes the grids back into the proposal, p.Calculer reruns, earlier
- * equipment choices are reapplied, and Remplir refills everything. Enregistrer reads the grids the
- * same way, collects blocking reasons, and calls the Enregistrement callback before closing.
+ * equipment choices and the layers the user unticked are reapplied, and Remplir refills everything.
+ * Enregistrer reads the grids the same way, collects blocking reasons, and calls the Enregistrement
+ * callback before closing.
  */
 using BellaVel.Profil;
 using System;
@@ -55,6 +56,8 @@ namespace BellaVel.Assistant
 		private readonly DataGridView gBati = Grille();
 		private readonly DataGridView gEq = Grille();
 		private readonly DataGridView gFond = Grille();
+		/// <summary>Les calques décochés par l'utilisateur, par grille (Bâti ou Fond), que Recalculer laisse décochés.</summary>
+		private readonly HashSet<(DataGridView, string)> decoches = new HashSet<(DataGridView, string)>();
 		private readonly CheckBox chkReperes = new CheckBox { AutoSize = true, Dock = DockStyle.Bottom, Padding = new Padding(6) };
 		private readonly Label lblCoherence = new Label { AutoSize = true, Font = new Font(SystemFonts.DefaultFont, FontStyle.Bold) };
 		/// <summary>
@@ -366,7 +369,14 @@ namespace BellaVel.Assistant
 		/// <summary>Recalcule les propositions sous les réglages choisis, puis remplit la fenêtre.</summary>
 		private void Recalculer(double u, string calqueContours)
 		{
-			LireGrilles(); // ce que l'utilisateur a déjà décoché est conservé
+			// ce que l'utilisateur a déjà décoché est conservé : une ligne proposée puis décochée est notée, une ligne recochée ne l'est plus
+			foreach (var g in new[] { gBati, gFond })
+				foreach (DataGridViewRow r in g.Rows)
+				{
+					var (propose, calque) = r.Tag is LigneBati lb ? (lb.Retenu, lb.Calque) : (((LigneFond)r.Tag).Retenu, ((LigneFond)r.Tag).Calque);
+					if (r.Cells["ret"].Value is bool b && b) decoches.Remove((g, calque)); else if (propose) decoches.Add((g, calque));
+				}
+			LireGrilles();
 			// The choices are kept by block name, ignoring case. ToDictionary throws if two blocks
 			// share a name that differs only in case.
 			var ctx = p.Equipements.ToDictionary(c => c.Bloc, c => new { c.Retenu, c.Type, c.Famille, c.AttributRepere }, StringComparer.OrdinalIgnoreCase);
@@ -388,6 +398,8 @@ namespace BellaVel.Assistant
 			// type, family and marker. New blocks keep their computed defaults.
 			foreach (var c in p.Equipements)
 				if (ctx.TryGetValue(c.Bloc, out var old)) { c.Retenu = old.Retenu; c.Type = old.Type; c.Famille = old.Famille; c.AttributRepere = old.AttributRepere; }
+			foreach (var l in p.Bati) if (decoches.Contains((gBati, l.Calque))) l.Retenu = false;
+			foreach (var l in p.Fond) if (decoches.Contains((gFond, l.Calque))) l.Retenu = false;
 			Cursor = Cursors.Default;
 			Remplir();
 		}

@@ -443,7 +443,7 @@ public class CmdLocal {
             if (nomVise == "" && !nom.Equals(BlocBellavel, StringComparison.OrdinalIgnoreCase)) {
                 // sans bloc reconnu du site : on reconnaît l'étiquette à ses attributs (un numéro et une surface), jamais à un bloc posé par hasard dans le local
                 var tags = b.AttributeCollection.Cast<ObjectId>().Select(a => tr.GetObject(a, OpenMode.ForRead)).OfType<AttributeReference>().Select(a => a.Tag).ToList();
-                if (!tags.Any(g => Regex.IsMatch(g, @"NUM|CODE|^ID|REF|^NO|LOCAL|ROOM|PIECE", RegexOptions.IgnoreCase))
+                if (!tags.Any(g => Regex.IsMatch(g, @"NUM|CODE|^ID|REF|^NO(?!M)|LOCAL|ROOM|PIECE", RegexOptions.IgnoreCase))
                     || !tags.Any(g => Regex.IsMatch(g, @"SURF|AREA|SUP|M2|NOM|NAME|DESIGN|LIBEL|USAGE|AFFECT", RegexOptions.IgnoreCase))) continue;
             }
             dansLocal = b.ObjectId; nomDansLocal = nom; break;
@@ -457,8 +457,8 @@ public class CmdLocal {
         string Champ(string tag) => tag != "" && att.TryGetValue(tag, out var v) ? v : "";
         var code = Champ(profil.Locaux?.AttributCode ?? "");
         // If the profile's code tag is missing or empty, the first non-empty attribute whose tag
-        // looks like a number field is used instead.
-        if (code == "") code = att.FirstOrDefault(kv => Regex.IsMatch(kv.Key, @"NUM|CODE|ID|REF|NO", RegexOptions.IgnoreCase) && kv.Value != "").Value ?? "";
+        // looks like a number field is used instead; NOM is a name, not a number.
+        if (code == "") code = att.FirstOrDefault(kv => Regex.IsMatch(kv.Key, @"NUM|CODE|ID|REF|NO(?!M)", RegexOptions.IgnoreCase) && kv.Value != "").Value ?? "";
         var surf = Champ(profil.Locaux?.AttributSurface ?? "");
         // The surface falls back to a tag that looks like an area field, or to any value shaped
         // like "12,5 m²" or "12 m2".

@@ -48,6 +48,7 @@ public class CmdPublier
             || Process.GetCurrentProcess().ProcessName.Equals("accoreconsole", StringComparison.OrdinalIgnoreCase);
 
         var m = MemoirePublication.Lire(db.Filename);
+        bool publie = false;
         if (!reglages && m != null)
         {
             ResultatPublication? res;
@@ -62,7 +63,7 @@ public class CmdPublier
                 using var f = new FenetrePublie(res.Message, res.Lien);
                 AcApp.ShowModalDialog(f);
                 if (!f.ReglagesDemandes) return;
-                reglages = true;
+                reglages = publie = true;
             }
         }
         if (script)
@@ -72,7 +73,7 @@ public class CmdPublier
         }
         using var w = new FenetrePublier(page, Contact.Version, reglages, m?.Espace);
         AcApp.ShowModalDialog(w);
-        if (w.Choix == null) { ed.WriteMessage("\nBellaVel : rien n'est publié."); return; }
+        if (w.Choix == null) { if (!publie) ed.WriteMessage("\nBellaVel : rien n'est publié."); return; }
         w.Choix.Enregistrer(db.Filename);
         Rapport(doc, w.Choix, w.Publie);
         ed.WriteMessage($"\nBellaVel : plan « {w.Choix.Chemin} » publié : {w.Publie}");

@@ -343,8 +343,9 @@ namespace BellaVel.Registre
                 }
                 else Retrouves.Add(Decrire(original));
                 // Attribute differences are only reported; the stored attributs_lus is never
-                // updated here.
-                if (rep["attributs_lus"] != original.Attributs)
+                // updated here. A room's labels are read only with a label block, so without one
+                // there is nothing to compare.
+                if (rep["attributs_lus"] != original.Attributs && (original.Kind != "local" || reglesLocaux != null && reglesLocaux.BlocEtiquette != ""))
                     Divergences.Add($"{Decrire(original)} : registre [{rep["attributs_lus"]}] / dessin [{original.Attributs}]");
                 // The record is rewritten only when the handle, state or position changed and
                 // writing is on.
