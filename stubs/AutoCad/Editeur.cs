@@ -211,8 +211,8 @@ public sealed class Editor
         {
             double x0 = Math.Min(coins[0].Value.X, coins[1].Value.X), x1 = Math.Max(coins[0].Value.X, coins[1].Value.X);
             double y0 = Math.Min(coins[0].Value.Y, coins[1].Value.Y), y1 = Math.Max(coins[0].Value.Y, coins[1].Value.Y);
-            choix = doc.Database.EspaceObjet.Contenu().Where(e => e.Points().Any()
-                && e.Points().All(q => q.X >= x0 && q.X <= x1 && q.Y >= y0 && q.Y <= y1));
+            choix = doc.Database.EspaceObjet.Contenu().Where(e => e.Points().ToList() is { Count: > 0 } pts
+                && pts.All(q => q.X >= x0 && q.X <= x1 && q.Y >= y0 && q.Y <= y1));
         }
         else return new PromptSelectionResult(PromptStatus.Error);
         var ids = choix.Where(e => Filtrer(e, filtre)).Select(e => e.ObjectId).ToArray();

@@ -10,7 +10,6 @@
  * settings or says what to do. Each publication adds a line to the plan's report. NC_ESPACE opens
  * the online client space.
  */
-using System.Diagnostics;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using BellaVel.Publication;
@@ -44,8 +43,7 @@ public class CmdPublier
         if (!CmdSensible.Revoir(doc, profil, forcer: false)) return;
         string page = CmdParcours.GenererPage(doc, profil, out string erreur);
         if (page == null) { ed.WriteMessage("\nBellaVel : " + erreur); return; }
-        bool script = (Convert.ToInt32(AcApp.GetSystemVariable("CMDACTIVE")) & 4) != 0
-            || Process.GetCurrentProcess().ProcessName.Equals("accoreconsole", StringComparison.OrdinalIgnoreCase);
+        bool script = CmdZones.SansEcran();
 
         var m = MemoirePublication.Lire(db.Filename);
         bool publie = false;

@@ -51,7 +51,7 @@ public class CmdZones
     /// or when the host process is accoreconsole. Every command uses this test to choose between a
     /// window and prompts or automatic choices.
     /// </summary>
-    private static bool SansEcran()
+    internal static bool SansEcran()
         => Convert.ToInt32(Application.GetSystemVariable("CMDACTIVE")) is int c && (c & 4) != 0
         || System.Diagnostics.Process.GetCurrentProcess().ProcessName
             .Equals("accoreconsole", StringComparison.OrdinalIgnoreCase);

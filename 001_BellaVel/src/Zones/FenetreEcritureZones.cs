@@ -167,7 +167,7 @@ public class FenetreEcritureZones : Form
         Remplir();
     }
 
-    private static DataGridView Grille()
+    internal static DataGridView Grille()
     {
         return new DataGridView
         {

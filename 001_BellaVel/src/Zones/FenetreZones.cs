@@ -20,7 +20,7 @@ public class FenetreZones : Form
     private readonly Document doc;
     private readonly ProfilSite profil;
     private readonly string chemin;
-    private readonly DataGridView calques = Grille(), constats = Grille();
+    private readonly DataGridView calques = FenetreEcritureZones.Grille(), constats = FenetreEcritureZones.Grille();
     private readonly TextBox bilan = new() { Dock = DockStyle.Top, Height = 70, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
     private readonly Label etat = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
 
@@ -88,13 +88,6 @@ public class FenetreZones : Form
         bControler.Click += (s, e) => Controler();
         bFermer.Click += (s, e) => Close();
     }
-
-    private static DataGridView Grille() => new()
-    {
-        Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false,
-        AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill, BackgroundColor = SystemColors.Window,
-        SelectionMode = DataGridViewSelectionMode.FullRowSelect,
-    };
 
     private string Libelle(string code) => code.ToUpperInvariant() + " · " + LecteurZones.NomDuType(code, profil);
 
