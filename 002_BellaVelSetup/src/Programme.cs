@@ -171,13 +171,14 @@ internal static class Programme
         Registry.CurrentUser.DeleteSubKeyTree(CleDesinstallation, throwOnMissingSubKey: false);
 
         var moi = Assembly.GetExecutingAssembly().Location;
-        // A running executable cannot delete itself. The ping makes a hidden shell wait about two
+        // A running executable cannot delete itself. The hidden shell is started as this process
+        // exits, however long the last page stays open, and the ping makes it wait about two
         // seconds before deleting it. rmdir without /s removes the folder only if it is empty.
         // Only on Windows: elsewhere (Mono) the running file is simply deleted below.
         if (moi != null && Environment.OSVersion.Platform == PlatformID.Win32NT && string.Equals(Path.GetFullPath(moi), Path.GetFullPath(CopieSetup), StringComparison.OrdinalIgnoreCase))
         {
             // La copie locale se supprime elle-même une fois ce processus refermé.
-            Process.Start(new ProcessStartInfo("cmd.exe", $"/c ping -n 3 127.0.0.1 >nul & del /q \"{CopieSetup}\" & rmdir \"{DossierLocal}\"")
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Process.Start(new ProcessStartInfo("cmd.exe", $"/c ping -n 3 127.0.0.1 >nul & del /q \"{CopieSetup}\" & rmdir \"{DossierLocal}\"")
             { CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
         }
         else

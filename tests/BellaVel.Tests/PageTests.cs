@@ -49,6 +49,8 @@ public class PageTests
             Assert.Contains(t, html);
         Assert.Contains("PAGE locaux=7 locaux_sans_code=2 equipements=5", File.ReadAllText(e.Fichier("_bellavel_rapport.txt")));
         Assert.StartsWith("{\"vb\":[", CmdParcours.DerniereVignette);
+        // Deux nombres collés ou un point seul : le tracé est sauté, la vignette se fait.
+        Assert.Equal("{\"vb\":[0,0,10,10],\"b\":\"M0 0L5 5\",\"l\":\"\"}", Vignette.Construire("M1.2.3 4 M. 1 M0 0 L5 5", [], [0, 0, 10, 10]));
         CmdParcours.GenererPage(e.Doc, profil, out _);
         Assert.Contains("BILAN nouveaux=0 retrouves=15", e.Sortie);
     }

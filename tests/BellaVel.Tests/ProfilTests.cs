@@ -92,6 +92,13 @@ public class ProfilTests
         var f = Application.OpenForms.OfType<Fenetre>().Single();
         Assert.True(f.Visible && !f.Modal);
         Assert.Equal(5, Tous(f).OfType<TabControl>().Single().TabPages.Count);
+        // Chemin du profil effacé : « … » ouvre quand même la boîte d'enregistrement.
+        var chemin = Tous(f).OfType<TextBox>().Single(t => t.Text == e.Fichier("_profil.json"));
+        chemin.Text = "";
+        string boite = null;
+        AvecFenetres(() => Bouton(f, "…").PerformClick(), d => { boite = d.Text; d.Close(); });
+        Assert.NotNull(boite);
+        chemin.Text = e.Fichier("_profil.json");
         // PORTES décoché reste décoché quand le calque des contours change (deux recalculs).
         Tous(f).OfType<DataGridView>().SelectMany(g => g.Rows.Cast<DataGridViewRow>()).Single(r => (r.Tag as LigneBati)?.Calque == "PORTES").Cells["ret"].Value = false;
         var contours = Tous(f).OfType<ComboBox>().Single(c => c.Items.Contains("(aucun : pas de locaux)"));
@@ -111,7 +118,9 @@ public class ProfilTests
         var lignes = e.Sortie.Length;
         new CmdProfil().Executer();
         Assert.Contains("BellaVel : dessin lu", e.Sortie.Substring(lignes));
-        Application.OpenForms.OfType<Fenetre>().Single().Close();
+        // Le dessin fermé, sa fenêtre se ferme avec lui.
+        Hote.Ouvrir(Path.Combine(e.Dossier, "autre.dwg"));
+        Assert.Empty(Application.OpenForms.OfType<Fenetre>());
     }
 
     [Fact]
@@ -137,6 +146,13 @@ public class ProfilTests
             (s.Calques.Single(), s.Blocs.Single(), s.Familles.Single(), s.NomsLocaux.Single(), s.RevuPar, s.Revu));
         // Un nouveau profil du même plan garde la revue.
         Assert.Equal(s.NomsLocaux, Profil(e, "", "", "", "", "Oui").Sensible.NomsLocaux);
+        // Un autre dessin du site, sans ces calques ni blocs : ce qui a été retenu ou écarté ailleurs reste.
+        using var autre = new Essai(null);
+        File.Copy(e.Fichier("_profil.json"), autre.Fichier("_profil.json"));
+        new CmdSensible().Executer();
+        s = ProfilSite.Charger(autre.Fichier("_profil.json")).Sensible;
+        Assert.Equal(("VIDEO_SURV", "CAMERA", "PC SURETE"), (s.Calques.Single(), s.Blocs.Single(), s.NomsLocaux.Single()));
+        Assert.Contains("local:LOCAL SERVEURS", s.Ecartes);
     }
 
     [Fact]

@@ -39,7 +39,7 @@ public class PublicationTests
         PosteNeuf();
         using var e = Clinique(script: false);
         FenetrePublier w = null;
-        string refus = null, vide = null, publie = null; string[] espaces = null; int n = 0;
+        string refus = null, vide = null, publie = null; string[] espaces = null; int n = 0; var suggestions = AutoCompleteSource.None;
         using (Piloter(
             () => (w = Ouverte<FenetrePublier>()) != null,
             () => { w.tEmail.Text = "editeur@atelier.example"; w.tMdp.Text = "faux"; w.bConnexion.PerformClick(); return true; },
@@ -48,12 +48,13 @@ public class PublicationTests
             () => !w.UseWaitCursor && (espaces = w.cEspace.Items.Cast<object>().Select(x => x.ToString()).ToArray()).Length > 0,
             () => { w.cEspace.SelectedIndex = 1; w.bPublier.PerformClick(); vide = w.lPublier.Text; return true; },
             () => ++n > 20, // 1 s : les classements de l'espace choisi se chargent, puis leur indication remplit lPublier
-            () => { w.tSite.Text = "Site P"; w.tBatiment.Text = "A"; w.tNiveau.Text = "R+1"; w.bPublier.PerformClick(); return true; },
+            () => { suggestions = w.tSite.AutoCompleteSource; w.tSite.Text = "Site P"; w.tBatiment.Text = "A"; w.tNiveau.Text = "R+1"; w.bPublier.PerformClick(); return true; },
             () => !w.UseWaitCursor && (publie = w.lPublier.Text) != null))
             CmdPublier.Publier(e.Doc, reglages: false);
         Assert.Equal("Échec : email ou mot de passe incorrect.", refus);
         Assert.Equal(new[] { "Agence Nord  (éditeur)", "Atelier Sud  (éditeur)" }, espaces);
         Assert.Equal("Échec : le site est obligatoire", vide);
+        Assert.Equal(AutoCompleteSource.CustomSource, suggestions);
         Assert.StartsWith("Publié dans l'espace « Atelier Sud » : Site P · A · R+1 · Architecture, version V1.", publie);
         var m = MemoirePublication.Lire(e.Doc.Database.Filename);
         Assert.Equal(("atelier-sud", "Site P · A · R+1 · Architecture"), (m.Espace, m.Chemin));

@@ -127,6 +127,8 @@ public class ZonesTests
             AvecFenetre(() => new CmdZones().EcrireEtiquettesInterne(), f =>
             {
                 var liste = Tous(f).OfType<DataGridView>().Single(g => g.Columns.Contains("ok"));
+                // Triée par local : la case cochée marque toujours son changement.
+                liste.Sort(liste.Columns["local"], System.ComponentModel.ListSortDirection.Descending);
                 liste.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["ancien"].Value == "UF Poumon").Cells["ok"].Value = true;
                 Clic(f, "Écrire dans le dessin");
             });

@@ -5,7 +5,8 @@
  * and the model-space block attributes. It passes each name through Ajouter, which normalises it,
  * classifies it with Classer against ordered regex families, and merges it with what the profile
  * already retains or has rejected. Appliquer then rebuilds the profile's rules from the checked
- * and unchecked candidates, and RevueNecessaire and LocalMasque read those rules later.
+ * and unchecked candidates, keeping what the drawing did not propose, and RevueNecessaire and
+ * LocalMasque read those rules later.
  */
 namespace BellaVel.Assistant;
 using System.Globalization;
@@ -222,17 +223,22 @@ public static class DetecteurSensible
         // The checked candidates are materialised once, because they are filtered four times
         // below.
         var r = coches.ToList();
-        // The whole rule set is replaced, not merged: an earlier rejection survives only if it is
-        // passed in decoches again.
+        var d = decoches.ToList();
+        // Only what this drawing proposed is decided again: a layer, block, family or rejection
+        // kept from another drawing of the site, and not proposed here, stays as it was.
+        var avant = profil.Sensible ?? new ReglesSensible();
+        var vus = new HashSet<string>(r.Concat(d).Select(x => x.Genre + ":" + x.Valeur), StringComparer.OrdinalIgnoreCase);
+        List<string> Garder(string genre, List<string> anciens) =>
+            r.Where(x => x.Genre == genre).Select(x => x.Valeur).Concat(anciens.Where(v => !vus.Contains(genre + ":" + v))).ToList();
         profil.Sensible = new ReglesSensible
         {
-            Calques = r.Where(x => x.Genre == "calque").Select(x => x.Valeur).ToList(),
-            Blocs = r.Where(x => x.Genre == "bloc").Select(x => x.Valeur).ToList(),
-            Familles = r.Where(x => x.Genre == "famille").Select(x => x.Valeur).ToList(),
-            NomsLocaux = r.Where(x => x.Genre == "local").Select(x => x.Valeur).ToList(),
+            Calques = Garder("calque", avant.Calques),
+            Blocs = Garder("bloc", avant.Blocs),
+            Familles = Garder("famille", avant.Familles),
+            NomsLocaux = Garder("local", avant.NomsLocaux),
             // Ce qu'on écarte aujourd'hui reste écarté au prochain dessin du site :
             // l'écarté gagne sur la détection.
-            Ecartes = decoches.Select(x => x.Genre + ":" + x.Valeur)
+            Ecartes = d.Select(x => x.Genre + ":" + x.Valeur).Concat(avant.Ecartes.Where(e => !vus.Contains(e)))
                 .Distinct(StringComparer.OrdinalIgnoreCase).ToList(),
             Revu = true,
             RevuLe = DateTime.Now.ToString("s"),

@@ -169,7 +169,7 @@ namespace BellaVel.Assistant
 			CancelButton = btAnnuler;
 			btChemin.Click += (s, e) =>
 			{
-				using (var d = new SaveFileDialog { Filter = "Profil BellaVel (*.json)|*.json", FileName = Path.GetFileName(Chemin), InitialDirectory = Path.GetDirectoryName(Chemin) })
+				using (var d = new SaveFileDialog { Filter = "Profil BellaVel (*.json)|*.json", FileName = Path.GetFileName(Chemin), InitialDirectory = Chemin == "" ? "" : Path.GetDirectoryName(Chemin) })
 					if (d.ShowDialog(this) == DialogResult.OK) txtChemin.Text = d.FileName;
 			};
 			btEnreg.Click += (s, e) => Enregistrer();

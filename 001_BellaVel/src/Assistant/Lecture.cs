@@ -170,14 +170,20 @@ namespace BellaVel.Assistant
 
                 DBObjectCollection enfants = new DBObjectCollection();
                 // Explode yields new in-memory objects; each is disposed right after its own
-                // descent. If explosion fails, only the reason is tallied.
+                // descent, and those left when a descent throws (Esc) are disposed on the way out.
+                // If explosion fails, only the reason is tallied.
                 try { br.Explode(enfants); }
                 catch (AcException) { Ignorer("bloc illisible"); return; }
-                foreach (DBObject o in enfants)
+                int faits = 0;
+                try
                 {
-                    if (o is Entity sous) Descendre(sous, calque, prof + 1, nom);
-                    o.Dispose();
+                    foreach (DBObject o in enfants)
+                    {
+                        if (o is Entity sous) Descendre(sous, calque, prof + 1, nom);
+                        o.Dispose(); faits++;
+                    }
                 }
+                finally { foreach (DBObject o in enfants.Cast<DBObject>().Skip(faits)) o.Dispose(); }
                 // Block references stop here: they never reach EnBloc or the geometry switch
                 // below.
                 return;
@@ -253,8 +259,8 @@ namespace BellaVel.Assistant
                     break;
 
                 // Placed after the Arc and polyline cases, so this catches the remaining curve
-                // types.
-                case Curve courbe:
+                // types; leaders are curves too, but go to the default branch that skips them.
+                case Curve courbe when courbe is not Leader:
                     List<Point2d> autres = Geometrie.Points(courbe);
                     if (autres.Count >= 2) Ajouter(st, autres);
                     else Ignorer($"géométrie non convertie ({type})");
@@ -366,7 +372,11 @@ namespace BellaVel.Assistant
                 foreach (ObjectId ai in br.AttributeCollection)
                     if (tr.GetObject(ai, OpenMode.ForRead) is AttributeReference attr
                         && !(attr.Invisible && string.IsNullOrEmpty(attr.TextString)))
-                        b.Attributs[attr.Tag] = attr.IsMTextAttribute ? attr.MTextAttribute.Text : attr.TextString;
+                    {
+                        if (!attr.IsMTextAttribute) b.Attributs[attr.Tag] = attr.TextString;
+                        // MTextAttribute gives a new text object each time, which is disposed here.
+                        else using (MText mt = attr.MTextAttribute) b.Attributs[attr.Tag] = mt.Text;
+                    }
             return b;
         }
 

@@ -185,8 +185,12 @@ namespace BellaVel.Commandes
 					Enregistrement = (ch, st) => Ecrire(doc, p, st, plan, ch, true, secondes),
 					Relire = () => { relireForce = true; doc.SendStringToExecute("_.NC_PROFIL ", true, false, true); }
 				};
+				// Le dessin se ferme : sa fenêtre aussi, puisque ses rappels visent ce document.
+				DocumentCollectionEventHandler fermeture = (s, e) => { if (e.Document == doc && !f.IsDisposed) f.Close(); };
+				Application.DocumentManager.DocumentToBeDestroyed += fermeture;
 				// À la fermeture : on signale un profil non enregistré.
 				f.FormClosed += (s, e) => {
+					Application.DocumentManager.DocumentToBeDestroyed -= fermeture;
 					if (!f.Enregistre) doc.Editor.WriteMessage("\nBellaVel : fenêtre fermée, profil non enregistré.");
 					// This guard stops a replaced window from clearing the reference to a newer
 					// window.

@@ -48,10 +48,10 @@ public static class Vignette
     {
         var traits = new List<List<double[]>>();
         List<double[]> cur = null;
-        // Only absolute M and L commands followed by an x,y pair are read. Anything else in the
-        // string is skipped.
+        // Only absolute M and L commands followed by an x,y pair are read, each number with at
+        // most one dot. Anything else in the string is skipped.
         foreach (Match m in Regex.Matches(d,
-            @"([ML])\s*(-?[\d.]+(?:[eE][-+]?\d+)?)[\s,]+(-?[\d.]+(?:[eE][-+]?\d+)?)"))
+            @"([ML])\s*(-?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?)[\s,]+(-?(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?)"))
         {
             double x = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
             double y = double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);

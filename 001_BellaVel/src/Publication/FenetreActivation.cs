@@ -166,7 +166,7 @@ namespace BellaVel.Publication
             // Reset first so a failed or absent load never leaves entries from the previous space.
             classements = new System.Collections.Generic.List<EspaceClient.Classement>();
             if (cEspace.SelectedItem is Espace esp)
-                try { classements = await client.Classements(esp, annulation.Token); }
+                try { var lus = await client.Classements(esp, annulation.Token); if (cEspace.SelectedItem == esp) classements = lus; }
                 catch (Exception) { /* liste facultative : la saisie reste libre */ }
             // The form may have closed during the await.
             if (IsDisposed) return;
@@ -201,7 +201,7 @@ namespace BellaVel.Publication
             // « rez-de-chaussée » et R+0/R0 désignent le même étage
             s = System.Text.RegularExpressions.Regex.Replace(s, @"rez[\s-]*de[\s-]*chaussee|\br\s*\+?\s*0+\b", "rdc");
             // « M01 », « n05 » : le zéro de tête d'un libellé numéroté ne désigne pas un autre étage
-            s = System.Text.RegularExpressions.Regex.Replace(s, @"\b0+(\d)", "$1");
+            s = System.Text.RegularExpressions.Regex.Replace(s, @"(?<!\d)0+(\d)", "$1");
             // sous-sol « R-1 » : à distinguer de « R1 » une fois les tirets retirés
             s = System.Text.RegularExpressions.Regex.Replace(s, @"\br\s*-\s*(\d)", "r(moins)$1");
             // Last, spaces, dots, underscores, hyphens and middle dots go. Traces: "B.A.1" and
@@ -409,9 +409,11 @@ namespace BellaVel.Publication
 
         internal static void Suggerer(TextBox t, IEnumerable<string> v)
         {
-            // Replaces the box's suggestion source with the distinct, non-empty values given.
+            // Replaces the box's suggestion source with the distinct, non-empty values given, and
+            // turns on the suggestions from that source.
             var src = new AutoCompleteStringCollection(); src.AddRange(v.Where(x => x != "").Distinct().ToArray());
             t.AutoCompleteCustomSource = src;
+            t.AutoCompleteMode = AutoCompleteMode.SuggestAppend; t.AutoCompleteSource = AutoCompleteSource.CustomSource;
         }
     }
 }

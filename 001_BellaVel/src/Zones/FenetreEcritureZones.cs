@@ -98,9 +98,11 @@ public class FenetreEcritureZones : Form
             // Only the tick column (index 0) of a real row is handled, and header events come with
             // RowIndex -1.
             if (e.RowIndex < 0 || e.ColumnIndex != 0) return;
-            // Row i stands for Changements[i] because Remplir adds the rows in list order. An
-            // unset (null) cell counts as unticked.
-            Plan.Changements[e.RowIndex].Retenu = (bool?)liste.Rows[e.RowIndex].Cells[0].Value == true;
+            // Each row carries its change in Tag, set by Remplir once the row is added, so a sorted
+            // grid still marks the ticked change; a row being added took its tick from its change.
+            // An unset (null) cell counts as unticked.
+            if (liste.Rows[e.RowIndex].Tag is EcritureEtiquettes.Changement c)
+                c.Retenu = (bool?)liste.Rows[e.RowIndex].Cells[0].Value == true;
             Resumer();
         };
 
@@ -239,6 +241,7 @@ public class FenetreEcritureZones : Form
         foreach (var c in Plan.Changements)
         {
             int i = liste.Rows.Add(c.Retenu, c.Local, c.NomType, c.Tag, c.Ancien, c.Nouveau, c.Etat);
+            liste.Rows[i].Tag = c;
             // Clashing rows get the orange tint that the lower group's caption refers to.
             if (c.Conflit) liste.Rows[i].DefaultCellStyle.BackColor = Color.FromArgb(0xff, 0xec, 0xd6);
         }
