@@ -58,17 +58,16 @@ public class Propositions
     /// <summary>
     /// GrillePas is the cell side of the Grille spatial index. PresDmax is the distance under which
     /// a sampled point counts as bordered, and PresPas is the sampling step along segments. ExactD
-    /// is both the "lying on the outline" tolerance and the largest closing gap (Ecart) accepted
-    /// for a closed polyline.
+    /// is the "lying on the outline" tolerance.
     /// </summary>
     private const double GrillePas = 2.0, PresDmax = 0.40, PresPas = 0.5, ExactD = 0.02;
     private const int PresMaxSegments = 4000;
-    private const int BlocRepeteMin = 10, Piste4PortesMin = 3, PrefixeFamilleMin = 3;
+    private const int BlocRepeteMin = 10, PortesMin = 3, PrefixeFamilleMin = 3;
     private const int PeuEntites = 5;
+    private const double PartMin = 0.3;
     /// <summary>
     /// Weights and limits of the name part of Score. A neutral name (score 0) can lose at most 0.25
-    /// from a hostile prefix family. The same 0.25 also sets the margin around the wall footprint
-    /// in ProposerFond.
+    /// from a hostile prefix family.
     /// </summary>
     private const double PoidsNomPos = 2, PoidsNomNeg = 3, PoidsNomMixte = 1, PoidsPrefixe = 0.75, PrefixeMoyenneMin = 0.5, PrefixePenaliteMaxNomNeutre = 0.25;
     /// <summary>
@@ -82,7 +81,7 @@ public class Propositions
     /// while under half of its length has a parallel wall face, is treated as a copy of the
     /// outlines and loses 2 points.
     /// </summary>
-    private const double Piste15ExactMin = 0.85, Piste15Penalite = 2, Piste15ParalMur = 0.5;
+    private const double CopieContourExactMin = 0.85, CopieContourPenalite = 2, CopieContourParalMax = 0.5;
     private const double ZoneAireMin = 1.0, ZoneLargeurMin = 0.6;
     private const double PenaliteNonImprimable = 1.0, PenalitePeuEntites = 0.5;
     /// <summary>
@@ -92,7 +91,8 @@ public class Propositions
     private const double ImpactSurScore = 5, ImpactGainMin = 0.01, ImpactGainBonus = 0.03, ImpactPenalite = 2, ImpactBonus = 1;
     /// <summary>
     /// Room-size window for closed polylines: 1 to 5000 m² in area, and a mean width
-    /// 2·area/perimeter of at least 0.5 m.
+    /// 2·area/perimeter of at least 0.5 m. FermetureTol is the largest closing gap (Ecart) accepted
+    /// for a closed polyline.
     /// </summary>
     private const double ContourAireMin = 1.0, ContourAireMax = 5000, ContourLargeurMin = 0.5, FermetureTol = 0.02;
     /// <summary>
@@ -212,7 +212,7 @@ public class Propositions
         var votee = gagnant.n >= VoteMinArcs ? (double?)gagnant.facteur : null;
         // Number of arcs that fit the header unit, or 0 when the header has no unit or its unit
         // has no entry in the menu.
-        var coherent = enTete > 0 ? nbArcs.Where(v => Math.Abs(v.facteur - enTete) < 1e-12).Select(v => v.n).FirstOrDefault() : 0;
+        var nbArcsEnTete = enTete > 0 ? nbArcs.Where(v => Math.Abs(v.facteur - enTete) < 1e-12).Select(v => v.n).FirstOrDefault() : 0;
 
         UniteDetail = $"INSUNITS={(int)lu.Insunits}" + (enTete > 0 ? $" ({enTete} m)" : " (sans unité)")
                     + " · arcs de porte : " + string.Join(", ", nbArcs.Select(v => $"{CodeUnite(v.facteur)} {v.n}"))
@@ -223,7 +223,7 @@ public class Propositions
         // arcs for another unit; that case stays unknown with no unit. The vote alone is "à
         // confirmer". Nothing usable leaves the unit unknown.
         double? u = null;
-        if (enTete > 0 && coherent >= VoteMinArcs) { u = enTete; UniteSource = "en-tête, confirmé par les portes"; UniteConfiance = "sûre"; }
+        if (enTete > 0 && nbArcsEnTete >= VoteMinArcs) { u = enTete; UniteSource = "en-tête, confirmé par les portes"; UniteConfiance = "sûre"; }
         else if (enTete > 0 && votee == null) { u = enTete; UniteSource = "en-tête seul (trop peu d'arcs de porte pour le vérifier)"; UniteConfiance = "à confirmer"; }
         else if (enTete > 0 && votee != null) { UniteSource = $"désaccord : en-tête {CodeUnite(enTete)}, portes {CodeUnite(votee.Value)}"; UniteConfiance = "inconnue"; }
         else if (votee != null) { u = votee; UniteSource = "vote des arcs de porte (en-tête sans unité)"; UniteConfiance = "à confirmer"; }
@@ -284,7 +284,7 @@ public class Propositions
         // everywhere else.
         var segsParCalque = new Dictionary<string, List<Seg>>(StringComparer.OrdinalIgnoreCase);
         var fermees = new Dictionary<string, List<FermeeLue>>(StringComparer.OrdinalIgnoreCase);
-        var ensalle = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        var battements = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var st in lu.Calques.Values)
         {
             // A fresh list, so arcs and hatch edges added below do not touch the layer's own Segs.
@@ -307,10 +307,10 @@ public class Propositions
                         for (var i = 0; i < b.Count; i++)
                             segs.Add(new Seg(b[i].X, b[i].Y, b[(i + 1) % b.Count].X, b[(i + 1) % b.Count].Y));
             segsParCalque[st.Nom] = segs;
-            ensalle[st.Nom] = n;
+            battements[st.Nom] = n;
             // Only closed polylines whose closing gap is under 2 cm in drawing units are kept for
             // the contour search.
-            fermees[st.Nom] = st.Fermees.Where(f => f.Ecart <= ExactD / U).ToList();
+            fermees[st.Nom] = st.Fermees.Where(f => f.Ecart <= FermetureTol / U).ToList();
         }
 
         // Contours come first: the chosen contour layer is left out of wall scoring, and it
@@ -347,13 +347,13 @@ public class Propositions
             if (st.N == 0 || st.Nom.Equals(CalqueContours, StringComparison.OrdinalIgnoreCase)) continue;
             if (st.Cache || !st.Imprimable) { Caches.Add(st.Nom); continue; }
             Interruption?.Invoke();
-            Bati.Add(LigneDe(st, segsParCalque[st.Nom], ensalle[st.Nom], grille));
+            Bati.Add(LigneDe(st, segsParCalque[st.Nom], battements[st.Nom], grille));
         }
 
         // Familles de préfixe : un préfixe partagé par au moins 3 calques au nom reconnu prend
         // la moyenne de leurs scores de nom.
         var pfxScore = Bati.Where(l => l.Nom != 0 && l.Pfx != "").GroupBy(l => l.Pfx)
-            .Where(g => g.Count() >= PrefixeFamilleMin).Select(g => (g.Key, moyenne: g.Average(l => (double)l.Nom)))
+            .Where(g => g.Count() >= PrefixeFamilleMin).Select(g => (g.Key, moyenne: g.Average(l => l.Nom)))
             .Where(x => Math.Abs(x.moyenne) >= PrefixeMoyenneMin).ToDictionary(x => x.Key, x => x.moyenne);
         // PfxScore must be set before Score, which reads it. For example, if BAT-MUR, BAT-CLOI and
         // BAT-POT all have a name score of 1, the family mean is 1, and every layer with prefix
@@ -427,35 +427,35 @@ public class Propositions
             var (pres, exact) = PartPresContours(Echantillon(segs, PresMaxSegments), grille, PresDmax / U, PresPas / U, ExactD / U);
             l.Pres = pres; l.Exact = exact;
         }
-        // The variable aire accumulates perimeters, not areas, so Zone is the share of the layer's
-        // length carried by closed, room-sized, wide enough polylines.
-        double aire = 0, long1 = segs.Sum(s => s.Longueur);
-        foreach (var f in st.Fermees.Where(f => f.Ecart <= ExactD / U))
+        // Zone is the share of the layer's length carried by closed, room-sized, wide enough
+        // polylines.
+        double perimetres = 0, longueur = segs.Sum(s => s.Longueur);
+        foreach (var f in st.Fermees.Where(f => f.Ecart <= FermetureTol / U))
         {
             var a = Geo.Geometrie.Aire(f.Points);
             var per = Perimetre(f.Points);
             // Kept when the area is at least 1 m² and the mean width 2·area/perimeter is at least
             // 0.6 m. For example, a 4 × 3 m rectangle has area 12 and perimeter 14, so its width
             // is 1.71 m and it is kept.
-            if (a * U * U >= ZoneAireMin && per > 0 && 2 * a / per * U >= ZoneLargeurMin) aire += per;
+            if (a * U * U >= ZoneAireMin && per > 0 && 2 * a / per * U >= ZoneLargeurMin) perimetres += per;
         }
-        l.Zone = long1 > 0 ? aire / long1 : 0;
-        var inser = Math.Max(1, st.N - st.Type("INSERT"));
+        l.Zone = longueur > 0 ? perimetres / longueur : 0;
+        var horsInserts = Math.Max(1, st.N - st.Type("INSERT"));
         // Share of the layer's entities that sit inside blocks inserted at least 10 times in the
         // drawing, over the layer's entities that are not INSERTs.
-        l.Repete = (double)st.EnBloc.Where(kv => lu.Instances.TryGetValue(kv.Key, out var c) && c >= BlocRepeteMin).Sum(kv => kv.Value) / inser;
+        l.Repete = (double)st.EnBloc.Where(kv => lu.Instances.TryGetValue(kv.Key, out var c) && c >= BlocRepeteMin).Sum(kv => kv.Value) / horsInserts;
 
         if (l.Nom > 0) l.Raisons.Add("nom de bâti");
         else if (l.Nom < 0) l.Raisons.Add(l.NomMixte ? "nom mêlant bâti et hors bâti" : "nom hors bâti (annotation, équipement, mobilier…)");
-        // The 0.3 value held by PorteRayonMin serves here as a 30 % threshold for the
-        // parallel-face, annotation and repeated-block reasons. Score uses the same value.
-        if (l.Paral >= PorteRayonMin) l.Raisons.Add($"faces parallèles de mur : {l.Paral:P0}");
+        // PartMin is the threshold for the parallel-face, annotation and repeated-block reasons.
+        // Score uses the same value.
+        if (l.Paral >= PartMin) l.Raisons.Add($"faces parallèles de mur : {l.Paral:P0}");
         if (l.Pres >= 0.5) l.Raisons.Add($"traits le long des contours de locaux : {l.Pres:P0}");
-        if (l.Portes >= Piste4PortesMin) l.Raisons.Add($"{l.Portes} battements de porte");
+        if (l.Portes >= PortesMin) l.Raisons.Add($"{l.Portes} battements de porte");
         if (l.BlocsMen > 0) l.Raisons.Add($"{l.BlocsMen} blocs de porte ou fenêtre");
-        if (l.Annot >= PorteRayonMin) l.Raisons.Add($"annotations : {l.Annot:P0}");
-        if (l.Repete >= PorteRayonMin) l.Raisons.Add($"petits blocs répétés : {l.Repete:P0}");
-        if (l.Exact >= Piste15ExactMin && l.Paral < Piste15ParalMur) l.Raisons.Add("posé sur les contours sans faces de mur : copie du contour ou zones");
+        if (l.Annot >= PartMin) l.Raisons.Add($"annotations : {l.Annot:P0}");
+        if (l.Repete >= PartMin) l.Raisons.Add($"petits blocs répétés : {l.Repete:P0}");
+        if (l.Exact >= CopieContourExactMin && l.Paral < CopieContourParalMax) l.Raisons.Add("posé sur les contours sans faces de mur : copie du contour ou zones");
         if (!l.Imprimable) l.Raisons.Add("calque non imprimable");
         if (l.N < PeuEntites) l.Raisons.Add($"seulement {l.N} entités");
         if (segs.Count == 0) l.Raisons.Add("aucun trait");
@@ -474,15 +474,15 @@ public class Propositions
         var pfx = PoidsPrefixe * l.PfxScore;
         if (l.Nom == 0 && pfx < 0) pfx = Math.Max(pfx, -PrefixePenaliteMaxNomNeutre);
         s += pfx;
-        s += PoidsParal * Math.Min(l.Paral / PorteRayonMin, 1);
+        s += PoidsParal * Math.Min(l.Paral / PartMin, 1);
         if (l.Pres != null) s += PoidsPres * Math.Min(l.Pres.Value / 0.5, 1);
-        s += (l.BlocsMen > 0 || l.Portes >= Piste4PortesMin ? PoidsPortes : 0);
+        s += (l.BlocsMen > 0 || l.Portes >= PortesMin ? PoidsPortes : 0);
         s -= PoidsAnnot * l.Annot;
         // Repeated small blocks count against a layer only when nothing else speaks for walls: no
         // wall name, fewer than 3 swings, no door or window blocks.
-        if (l.Nom <= 0 && l.Portes < Piste4PortesMin && l.BlocsMen == 0) s -= PoidsRepete * l.Repete;
+        if (l.Nom <= 0 && l.Portes < PortesMin && l.BlocsMen == 0) s -= PoidsRepete * l.Repete;
         // Copie du contour sans faces de mur : le tracé du local ne fait pas un mur.
-        if (l.Exact >= Piste15ExactMin && l.Paral < Piste15ParalMur) s -= Piste15Penalite;
+        if (l.Exact >= CopieContourExactMin && l.Paral < CopieContourParalMax) s -= CopieContourPenalite;
         if (!l.Imprimable) s -= PenaliteNonImprimable;
         if (l.N < PeuEntites) s -= PenalitePeuEntites;
         return s;
@@ -555,8 +555,8 @@ public class Propositions
         // False when no wall was retained: the min and max values stay at their extremes, and the
         // footprint test is then skipped.
         var connue = maxX > minX;
-        var marge = (maxX - minX) * PrefixePenaliteMaxNomNeutre;   // hors bâti = reste (cartouche, légende, autre vue)
-        var margeY = (maxY - minY) * PrefixePenaliteMaxNomNeutre;
+        var marge = (maxX - minX) * 0.25;   // hors bâti = reste (cartouche, légende, autre vue)
+        var margeY = (maxY - minY) * 0.25;
 
         // Markers are found here because the layers that carry their blocks are classed as axes
         // below.
@@ -581,12 +581,12 @@ public class Propositions
 
             if (segs.Count == 0) f.Raisons.Add("aucun trait");
             else if (l.Calque == "0" || l.Calque.Equals("DEFPOINTS", StringComparison.OrdinalIgnoreCase)) f.Raisons.Add("calque par défaut d'AutoCAD");
-            else if (l.Annot >= PorteRayonMin) f.Raisons.Add($"annotations : {l.Annot:P0}");
+            else if (l.Annot >= PartMin) f.Raisons.Add($"annotations : {l.Annot:P0}");
             else if (enbloc >= 0.5) f.Raisons.Add($"petits blocs répétés : {enbloc:P0} (mobilier, équipements)");
             // Le vocabulaire des réseaux et équipements passe avant le score de nom.
             else if (f.Genre == "fond" && voc != null && voc.Role != "annotation") f.Raisons.Add($"nom de {(voc.Role == "equipement" ? "réseau ou d'équipement" : voc.Role)} ({voc.Mot})");
             else if (f.Genre == "fond" && l.Nom < 0) f.Raisons.Add("nom d'annotation, de réseau ou d'équipement");
-            else if (l.Exact >= Piste15ExactMin && l.Paral < Piste15ParalMur) f.Raisons.Add("posé sur les contours des locaux : copie des contours ou zones");
+            else if (l.Exact >= CopieContourExactMin && l.Paral < CopieContourParalMax) f.Raisons.Add("posé sur les contours des locaux : copie des contours ou zones");
             else if (PartPieces(st, longueur) >= 0.5) f.Raisons.Add("surtout des polylignes fermées de la taille d'une pièce : zones ou contours, pas du fond");
             else if (bati.Count > 0 && longueur < 0.005 * longBati) f.Raisons.Add("trop peu de traits");
             else if (connue && !Dedans(segs, minX - marge, minY - margeY, maxX + marge, maxY + margeY)) f.Raisons.Add("hors de l'emprise du bâtiment (cartouche, légende, autre vue)");
@@ -594,7 +594,7 @@ public class Propositions
             {
                 f.Retenu = true;
                 f.Raisons.Add(f.Genre == "axes" ? (calquesReperes.Contains(l.Calque) ? "porte les bulles de repères d'axes" : "nom d'axes ou de files") : "traits dans l'emprise du bâtiment, ni mur, ni annotation, ni mobilier");
-                if (l.Paral >= PorteRayonMin) f.Raisons.Add($"faces parallèles : {l.Paral:P0}");
+                if (l.Paral >= PartMin) f.Raisons.Add($"faces parallèles : {l.Paral:P0}");
                 if (bati.Count > 0) f.Raisons.Add($"longueur : {longueur / longBati:P0} de celle du bâti");
             }
             Fond.Add(f);
@@ -608,7 +608,7 @@ public class Propositions
     {
         if (longueur <= 0) return 0;
         double c = 0;
-        foreach (var f in st.Fermees.Where(f => f.Ecart <= ExactD / U))
+        foreach (var f in st.Fermees.Where(f => f.Ecart <= FermetureTol / U))
         {
             var a = Geo.Geometrie.Aire(f.Points);
             var per = Perimetre(f.Points);
@@ -661,9 +661,9 @@ public class Propositions
                     || Vocabulaire.Normaliser(g.Key).Any(j => j.StartsWith("RPAX") || j.StartsWith("AXIS"));
                 // The attribute name comes from the first insert. All inserts have exactly one
                 // attribute.
-                return (bloc: g.Key, attr: inst[0].Attributs.Keys.First(), nb: inst.Count, court, hors, surs, bonnes: vals.Distinct().Count());
+                return (bloc: g.Key, attr: inst[0].Attributs.Keys.First(), nb: inst.Count, court, hors, surs, distinctes: vals.Distinct().Count());
             })
-            .Where(x => x.nb >= 4 && x.court >= 0.8 && x.hors >= 0.5 && x.bonnes >= 0.5 * x.nb)
+            .Where(x => x.nb >= 4 && x.court >= 0.8 && x.hors >= 0.5 && x.distinctes >= 0.5 * x.nb)
             .OrderByDescending(x => x.surs).ThenByDescending(x => x.nb).ToList();
         if (cand.Count == 0) return;
         var b = cand[0];
@@ -689,7 +689,7 @@ public class Propositions
             if (pieces.Count < 5) continue;
             var nbEtiq = pieces.Count(p => ContientUn(p, etiquettes));
             var part = (double)nbEtiq / pieces.Count;
-            var c = new CandidatContours { Calque = calque, NbPieces = pieces.Count, NbEtiquetees = nbEtiq, Score = pieces.Count * Math.Max(part, MurEpMin), Pieces = pieces };
+            var c = new CandidatContours { Calque = calque, NbPieces = pieces.Count, NbEtiquetees = nbEtiq, Score = pieces.Count * Math.Max(part, 0.05), Pieces = pieces };
             c.Raisons.Add($"{pieces.Count} polylignes fermées de taille de pièce");
             c.Raisons.Add(nbEtiq > 0 ? $"{part:P0} contiennent une étiquette (bloc à attributs ou texte)" : "aucune étiquette à l'intérieur");
             if (vocab.ScoreNom(calque) > 0) c.Raisons.Add("nom de calque de bâti : peut-être des murs ou des zones plutôt que des locaux");
@@ -702,7 +702,7 @@ public class Propositions
         {
             var c = Contours[i];
             var proche = Contours.Count > 1 && i == 0 && Contours[1].Score >= 0.8 * c.Score;
-            c.Certitude = i == 0 && c.NbEtiquetees >= 0.5 * c.NbPieces && c.NbPieces >= BlocRepeteMin && !proche ? "sûr" : i == 0 ? "à confirmer" : "autre candidat";
+            c.Certitude = i == 0 && c.NbEtiquetees >= 0.5 * c.NbPieces && c.NbPieces >= 10 && !proche ? "sûr" : i == 0 ? "à confirmer" : "autre candidat";
         }
     }
 
@@ -746,7 +746,7 @@ public class Propositions
             var par = (double)groupe.Count / nbPieces;
             e.Raisons.Insert(0, $"bloc à attributs présent dans {nbPieces} contours sur {contours.NbPieces}, {par:0.#} par contour ({e.NbTotal} insertions en tout)");
             // Un bloc qui porte un code de local est préféré, sans être exigé.
-            double score = nbPieces / par * (e.AttrCode != "" ? BandeExclue : 1.0);
+            double score = nbPieces / par * (e.AttrCode != "" ? 1.5 : 1.0);
             evalues.Add((e, score));
         }
         if (evalues.Count == 0) return;
@@ -787,7 +787,7 @@ public class Propositions
                 accord = (double)nombres.Count(x => x.n != null && Math.Abs(x.n.Value - Geo.Geometrie.Aire(x.piece) * U * U) <= 0.1 * Math.Max(x.n.Value, 1e-9)) / nbR,
                 chiffres = (double)remplies.Count(x => x.v.Any(char.IsDigit)) / nbR,
                 lettres = (double)remplies.Count(x => x.v.Count(char.IsLetter) >= 3 && x.v.Count(char.IsDigit) <= 1) / nbR,
-                longueur = remplies.Count > 0 ? remplies.Average(x => (double)x.v.Length) : 0,
+                longueur = remplies.Count > 0 ? remplies.Average(x => x.v.Length) : 0,
             };
         }).ToList();
 
@@ -874,17 +874,17 @@ public class Propositions
         }
         // Excludes xrefs, blocks whose names start with "*" (AutoCAD anonymous blocks), the
         // room-label block and the axis-marker block.
-        var anonymes = lu.Blocs.Where(b => !b.Xref && !b.Nom.StartsWith("*") && !b.Nom.Equals(Etiquette.Bloc, StringComparison.OrdinalIgnoreCase) && !b.Nom.Equals(BlocReperes, StringComparison.OrdinalIgnoreCase)).ToList();
-        foreach (var g in anonymes.GroupBy(b => b.Nom, StringComparer.OrdinalIgnoreCase))
+        var nommes = lu.Blocs.Where(b => !b.Xref && !b.Nom.StartsWith("*") && !b.Nom.Equals(Etiquette.Bloc, StringComparison.OrdinalIgnoreCase) && !b.Nom.Equals(BlocReperes, StringComparison.OrdinalIgnoreCase)).ToList();
+        foreach (var g in nommes.GroupBy(b => b.Nom, StringComparer.OrdinalIgnoreCase))
         {
             var inst = g.ToList();
             var c = new CandidatEquipement { Bloc = g.Key, Nb = inst.Count };
             // The group's layer is the one holding most of its inserts.
             c.Calque = inst.GroupBy(b => b.Calque).OrderByDescending(x => x.Count()).First().Key;
-            var taillesC = inst.Select(b => b.Taille * U).OrderBy(x => x).ToList();
+            var tailles = inst.Select(b => b.Taille * U).OrderBy(x => x).ToList();
             // The median size in metres; for an even count this is the upper of the two middle
             // values.
-            var tailleC = taillesC[taillesC.Count / 2];   // m, médiane
+            var tailleMediane = tailles[tailles.Count / 2];   // m, médiane
 
             var voc = vocab.Reconnaitre(g.Key);
             var vocCalque = vocab.Reconnaitre(c.Calque);
@@ -909,7 +909,7 @@ public class Propositions
                 if (vocCalque != null && vocCalque.Role == "equipement" && vocCalque.Famille != voc.Famille)
                     c.Ambiguites.Add($"le calque {c.Calque} évoque plutôt {vocCalque.Famille}");
             }
-            else if (tailleC > EquipementTailleMax) { c.Certitude = "écarté"; c.Raisons.Add($"trop grand pour un équipement ({tailleC:0.#} m) : cartouche, meuble ou sous-plan"); }
+            else if (tailleMediane > EquipementTailleMax) { c.Certitude = "écarté"; c.Raisons.Add($"trop grand pour un équipement ({tailleMediane:0.#} m) : cartouche, meuble ou sous-plan"); }
             else if (inst.Count < 2) { c.Certitude = "écarté"; c.Raisons.Add("une seule insertion, nom non reconnu"); }
             else if (vocCalque != null && vocCalque.Role == "equipement")
             { c.Certitude = "à valider"; c.Role = vocCalque.Role; c.Type = vocCalque.Type; c.Famille = vocCalque.Famille; c.Raisons.Add($"famille déduite du calque {c.Calque} (« {vocCalque.Mot} ») : le nom du bloc ne la confirme pas"); }
@@ -917,7 +917,7 @@ public class Propositions
             { c.Certitude = "à valider"; c.Role = vocAttr.Role; c.Type = vocAttr.Type; c.Famille = vocAttr.Famille; c.Raisons.Add("famille déduite d'un nom d'attribut (« " + vocAttr.Mot + " ») : à confirmer"); }
             else if (inst.Count < 3) { c.Certitude = "écarté"; c.Raisons.Add($"{inst.Count} insertions, nom non reconnu"); }
             else if (bati.Contains(c.Calque)) { c.Certitude = "écarté"; c.Raisons.Add($"posé sur le calque du bâti {c.Calque} : menuiserie ou élément de construction probable"); }
-            else { c.Certitude = "inconnue"; c.Type = g.Key; c.Raisons.Add($"bloc répété ({inst.Count} fois, {tailleC:0.##} m) sans famille reconnue : fonction à indiquer s'il s'agit d'un équipement"); }
+            else { c.Certitude = "inconnue"; c.Type = g.Key; c.Raisons.Add($"bloc répété ({inst.Count} fois, {tailleMediane:0.##} m) sans famille reconnue : fonction à indiquer s'il s'agit d'un équipement"); }
 
             if (c.Certitude != "écarté") c.Raisons.Add($"{inst.Count} insertions, surtout sur le calque {c.Calque}");
             c.Tags = inst.SelectMany(b => b.Attributs.Keys).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -932,8 +932,8 @@ public class Propositions
                 var unique = (double)remplis.Distinct().Count() / Math.Max(1, remplis.Count);
                 // Une date n'est pas un repère d'équipement.
                 var douteux = Indice(tag, "DATE", "DAT", "REV", "VERIF") || remplis.Count(v => Regex.IsMatch(v, @"\d{1,4}[/.\-]\d{1,2}[/.\-]\d{1,4}")) > remplis.Count / 2;
-                return (tag, rempli, unique, bizarre: douteux, score: rempli + unique + (Indice(tag, "REP", "TAG", "NR", "NUM", "NO", "CODE", "ID", "REF", "IDENT") ? 1 : 0));
-            }).Where(x => x.rempli >= 0.5 && x.unique >= 0.8 && !x.bizarre && (inst.Count > 1 || x.rempli > 0))
+                return (tag, rempli, unique, douteux, score: rempli + unique + (Indice(tag, "REP", "TAG", "NR", "NUM", "NO", "CODE", "ID", "REF", "IDENT") ? 1 : 0));
+            }).Where(x => x.rempli >= 0.5 && x.unique >= 0.8 && !x.douteux && (inst.Count > 1 || x.rempli > 0))
               .OrderByDescending(x => x.score).ToList();
             if (mesures.Count > 0)
             {
@@ -986,7 +986,7 @@ public class Propositions
         if (Bati.Any(l => l.Bande == "à confirmer")) Ajouter("BATI_A_CONFIRMER", "ambigu", $"{Bati.Count(l => l.Bande == "à confirmer")} calques du bâti sont incertains (score entre {BandeExclue} et {BandeSure}) : à vérifier.");
         var couv = Coherence(Bati.Where(l => l.Retenu).Select(l => l.Calque));
         // Coverage under 80 % is reported as ambiguous, otherwise as info.
-        if (couv != null) Ajouter((double)couv<0.80?"COHERENCE_FAIBLE":"COHERENCE", couv < 0.8 ? "ambigu" : "info", $"contours des locaux bordés par le bâti retenu : {couv:P1}.");
+        if (couv != null) Ajouter(couv < 0.8 ? "COHERENCE_FAIBLE" : "COHERENCE", couv < 0.8 ? "ambigu" : "info", $"contours des locaux bordés par le bâti retenu : {couv:P1}.");
 
         var nbFond = Fond.Count(f => f.Retenu);
         Ajouter("FOND", "info", nbFond != 0 || BlocReperes != ""
@@ -1076,7 +1076,7 @@ public class Propositions
             ls.Add((rho, Math.Min(u, v), Math.Max(u, v), l));
         }
         if (total == 0) return 0;
-        double moves = 0;
+        double longueurParallele = 0;
         foreach (var (cle, ls) in par)
         {
             // Voisins d'orientation à 1° près.
@@ -1109,10 +1109,10 @@ public class Propositions
                     }
                     if (trouve) break;
                 }
-                if (trouve) moves += l;
+                if (trouve) longueurParallele += l;
             }
         }
-        return moves / total;
+        return longueurParallele / total;
     }
 
     /// <summary>Au plus nmax segments, pris à pas régulier.</summary>

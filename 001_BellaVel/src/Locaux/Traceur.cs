@@ -29,11 +29,9 @@ namespace BellaVel.Locaux;
 public class Traceur
 {
     /// <summary>
-    /// Tol has several unrelated uses: the 0.05 m wall half-thickness when rasterising, the 0.05 m
-    /// cells of the retry, the 5 % area limit after a repaired snap, and a sine limit for parallel
-    /// walls in Caler.
+    /// Wall half-thickness in metres when rasterising.
     /// </summary>
-    private const double Tol = 0.05;
+    private const double DemiEpaisseurMur = 0.05;
     /// <summary>
     /// Cell size in metres for the first pass; with Zone 40 the grid has ceil(80 / 0.025) = 3200
     /// cells a side.
@@ -43,14 +41,15 @@ public class Traceur
     /// Half-width in metres of the first search grid around the click.
     /// </summary>
     private const double Zone = 40;
+    /// <summary>
+    /// Half-width and cell size in metres of the retry grid.
+    /// </summary>
+    private const double ZoneReprise = 100, PasReprise = 0.05;
     private const double AireMin = 1;                // m2
     private const double AireMax = 5000;             // au-delà, une fuite
     private const double PorteRayonMin = 0.30;       // m
     private const double PorteRayonMax = 1.40;       // m
     private const double PorteBalayageMin = 30;      // °
-    /// <summary>
-    /// The public Tracer also uses this value as the 100 m half-width of the retry grid.
-    /// </summary>
     private const double PorteBalayageMax = 100;     // °
     private const double HachureMurLargeurMax = 1;   // m ; au-delà, c'est un sol, pas un mur
 
@@ -302,7 +301,7 @@ public class Traceur
         // counts as short.
         double ecartMax = 0.1 / u;
         double cos3 = Math.Cos(3 * Math.PI / 180);
-        double longMur = 0.15 / u;
+        double courtMax = 0.15 / u;
         var droites = new List<Droite>();
         for (int i = 0; i < n; i++)
         {
@@ -330,7 +329,7 @@ public class Traceur
                 // Projected onto the edge from A, the wall must overlap [0, longueur] by 0.30
                 // times the shorter length. Example: a 4 m edge on a 10 m wall needs 1.2 m of
                 // overlap.
-                if (Math.Min(longueur, Math.Max(tDebut, tFin)) - Math.Max(0, Math.Min(tDebut, tFin)) < PorteRayonMin * Math.Min(longueur, lgs)) continue;
+                if (Math.Min(longueur, Math.Max(tDebut, tFin)) - Math.Max(0, Math.Min(tDebut, tFin)) < 0.30 * Math.Min(longueur, lgs)) continue;
                 meilleur = ecart;
                 d.Px = s.X1; d.Py = s.Y1;
                 // The wall direction is flipped when it runs against the edge, so the ring keeps
@@ -352,7 +351,7 @@ public class Traceur
             var prec = DroitePrecedente(i, droites);
             var suiv = DroiteSuivante(i, droites);
             if (d.Calee) continue;
-            if (d.Lg > longMur)
+            if (d.Lg > courtMax)
             {
                 double ecartVoisine = ecartMax;
                 Droite? voisine = null;
@@ -376,17 +375,17 @@ public class Traceur
                 }
             }
             if (!prec.Calee || !suiv.Calee) continue;
-            double angle = Math.Abs(prec.Dx * suiv.Dy - prec.Dy * suiv.Dx);
+            double sinus = Math.Abs(prec.Dx * suiv.Dy - prec.Dy * suiv.Dx);
             // A sine above 0.2 (about 11.5°) means the two walls meet at a corner. A piece shorter
             // than 0.15 m between them is dropped, and the corner comes from their intersection
             // instead.
-            if (angle > 0.2 && d.Lg < longMur) { droites.RemoveAt(i); i--; continue; }
+            if (sinus > 0.2 && d.Lg < courtMax) { droites.RemoveAt(i); i--; continue; }
             // From here on the neighbours are parallel, so the edge is a step between two parallel
             // walls.
-            if (angle >= Tol) continue;
+            if (sinus >= 0.05) continue;
             // A piece at least 0.45 m long that lies more than 10° off perpendicular to prec keeps
             // its own direction.
-            if (d.Lg >= 3 * longMur && Math.Abs(d.Dx * prec.Dx + d.Dy * prec.Dy) > Math.Sin(10 * Math.PI / 180))
+            if (d.Lg >= 3 * courtMax && Math.Abs(d.Dx * prec.Dx + d.Dy * prec.Dy) > Math.Sin(10 * Math.PI / 180))
                 continue;     // assez longue et non perpendiculaire : direction propre gardée
             // The edge turns perpendicular to prec; hauteur is the gap between the two walls
             // measured along that normal.
@@ -489,7 +488,7 @@ public class Traceur
             }
             // Garde-fou : le calage ne doit pas changer la surface de plus de 15 %
             // (5 % après réparation)
-            if (Math.Abs(g.Area - p.Area) > (note.StartsWith("repare") ? Tol : 0.15) * p.Area)
+            if (Math.Abs(g.Area - p.Area) > (note.StartsWith("repare") ? 0.05 : 0.15) * p.Area)
             { calage = "abandon_surface_" + note; return p; }
             calage = note;
             // Holes are dropped; only the exterior ring is kept.
@@ -516,7 +515,7 @@ public class Traceur
         var res = Tracer(clic, Zone, Pas);
         // Local non fermé : nouvel essai sur une zone plus large, au pas plus grossier.
         return res.Contour == null && res.Echec.StartsWith("le local n'est pas fermé")
-            ? Tracer(clic, PorteBalayageMax, Tol) : res;
+            ? Tracer(clic, ZoneReprise, PasReprise) : res;
     }
 
     private TraceLocal Tracer(Point2d clic, double zone, double pasM)
@@ -530,7 +529,7 @@ public class Traceur
         var mur = new bool[n * n];
 
         // Rastérisation des murs, épaissis de demiMur cellules
-        int demiMur = Math.Max(1, (int)Math.Round(Tol / pasM));
+        int demiMur = Math.Max(1, (int)Math.Round(DemiEpaisseurMur / pasM));
         double xMax = x0 + n * pas, yMax = y0 + n * pas;
         foreach (var s in segs)
         {
@@ -598,7 +597,7 @@ public class Traceur
             }
         }
         Geometry geo = CascadedPolygonUnion.Union(rects);
-        if (geo is MultiPolygon mp2) geo = mp2.Geometries.OrderByDescending(g => g.Area).First();
+        if (geo is MultiPolygon mp) geo = mp.Geometries.OrderByDescending(g => g.Area).First();
         if (geo is not Polygon poly) return new TraceLocal { Echec = "forme de local non reconnue" };
 
         // Gonflement d'une demi-épaisseur de mur —
@@ -608,11 +607,11 @@ public class Traceur
         // on the first pass) brings the outline back towards the drawn wall line. Mitre joins keep
         // the corners square.
         Geometry enveloppe = BufferOp.Buffer(gf.CreatePolygon((LinearRing)poly.ExteriorRing), (demiMur + 0.5) * pas, opts);
-        if (enveloppe is MultiPolygon mp3) enveloppe = mp3.Geometries.OrderByDescending(g => g.Area).First();
-        if (enveloppe is not Polygon env_) return new TraceLocal { Echec = "forme de local non reconnue" };
+        if (enveloppe is MultiPolygon mpGonfle) enveloppe = mpGonfle.Geometries.OrderByDescending(g => g.Area).First();
+        if (enveloppe is not Polygon gonfle) return new TraceLocal { Echec = "forme de local non reconnue" };
 
         // A tolerance of one cell removes the staircase left by the grid.
-        var simplifie = (Polygon)DouglasPeuckerSimplifier.Simplify(gf.CreatePolygon((LinearRing)env_.ExteriorRing), pas);
+        var simplifie = (Polygon)DouglasPeuckerSimplifier.Simplify(gf.CreatePolygon((LinearRing)gonfle.ExteriorRing), pas);
         // Calage du contour sur le bâti
         simplifie = Caler(simplifie);
         // Converts squared drawing units to m².
