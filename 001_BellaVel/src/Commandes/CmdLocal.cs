@@ -89,7 +89,7 @@ public class CmdLocal {
         }
         // Metres per drawing unit: it converts areas for the report and sets the scale of the
         // tool's metre-based block.
-        var muretre = Geometrie.MetresParUnite(db, profil.Unite);
+        var metresParUnite = Geometrie.MetresParUnite(db, profil.Unite);
 
         // A memorised reading is reused when one exists. Otherwise the drawing is read in a
         // transaction that is aborted, so reading never modifies the database.
@@ -109,7 +109,7 @@ public class CmdLocal {
             }
             BellaVel.Assistant.Echap.Terminer();
         }
-        var traceur = new Traceur(lecture, profil, muretre);
+        var traceur = new Traceur(lecture, profil, metresParUnite);
         ed.WriteMessage($"\nBellaVel : {traceur.NbTraits} traits de murs ({profil.Bati.Calques.Count} calques du profil), {traceur.NbPortes} portes fermées par leur battement. Les contours vont sur le calque {Calque}.");
 
         // Locaux déjà tracés (polylignes fermées sur BELLAVEL_LOCAUX) : on ne les retrace pas.
@@ -164,15 +164,15 @@ public class CmdLocal {
             // Étiquette déjà posée dans le local : on lit son code avant de saisir le suivant
             string code = "", surface = "";
             double? ecart = null;
-            (string, string, ObjectId, string) ex0;
+            (string Code, string Surface, ObjectId Block, string NomBloc) existante;
             // The label lookup runs before the code prompt in a read-only transaction, so a room
             // that already has a label is never asked for a code.
             using (var tr = db.TransactionManager.StartTransaction()) {
                 var bt = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-                ex0 = Etiquette(tr, bt, t.Contour, profil);
+                existante = Etiquette(tr, bt, t.Contour, profil);
                 tr.Abort();
             }
-            bool pasEtiquette = ex0.Item3.IsNull;
+            bool pasEtiquette = existante.Block.IsNull;
             bool annuler = false;
             string codeSaisi = "";
             // Example: after "A101" the prompt offers <A102>, and Enter accepts it. With no
@@ -211,13 +211,13 @@ public class CmdLocal {
                     // no deviation is computed for this room.
                     if (pasEtiquette) {
                         // bloc du plan s'il existe, sinon BELLAVEL_ETIQUETTE : une étiquette toujours
-                        var nouvelle = PoserEtiquette(db, tr, ms, t, clic, codeSaisi, profil, muretre);
+                        var nouvelle = PoserEtiquette(db, tr, ms, t, clic, codeSaisi, profil, metresParUnite);
                         code = codeSaisi;
                         surface = "";
                         etiquettes++;
                         rapport.AppendLine($"ETIQUETTE posee bloc={nouvelle.Bloc} code={(code == "" ? "-" : code)} surface={nouvelle.Surface}");
                     } else {
-                        (code, var surfExistante, var blocId, var nomBloc) = ex0;
+                        (code, var surfExistante, var blocId, var nomBloc) = existante;
                         surface = surfExistante;
                         // Bloc propre à l'outil : surface recalculée depuis le contour
                         if (nomBloc.Equals(BlocBellavel, StringComparison.OrdinalIgnoreCase) && tr.GetObject(blocId, OpenMode.ForWrite) is BlockReference blocPropre) {

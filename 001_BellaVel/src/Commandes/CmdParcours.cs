@@ -41,14 +41,14 @@ namespace BellaVel.Commandes
             // The profile beside the drawing is found through the same CmdRegistre.Chemin rule as
             // the page. Whether it exists decides both the interactive shortcut and the default
             // offered at the prompt.
-            string dernier = CmdRegistre.Chemin(db, "_profil.json");
-            bool dernierExiste = File.Exists(dernier);
+            string profilDuPlan = CmdRegistre.Chemin(db, "_profil.json");
+            bool profilDuPlanExiste = File.Exists(profilDuPlan);
             // An existing drawing profile is taken without asking. The dialog below therefore only
             // shows when that file is missing.
-            if (interactif && dernierExiste)
+            if (interactif && profilDuPlanExiste)
             {
-                ed.WriteMessage($"\nBellaVel : profil du plan utilisé : {Path.GetFileName(dernier)}");
-                return dernier;
+                ed.WriteMessage($"\nBellaVel : profil du plan utilisé : {Path.GetFileName(profilDuPlan)}");
+                return profilDuPlan;
             }
             string saisi;
             if (interactif)
@@ -57,8 +57,8 @@ namespace BellaVel.Commandes
                 {
                     Title = "BellaVel : ce plan n'a pas encore de profil. Choisir le PROFIL de site (.json) qui servira à fabriquer la page web",
                     Filter = "Profil BellaVel (*.json)|*.json",
-                    InitialDirectory = Path.GetDirectoryName(dernier),
-                    FileName = dernierExiste ? Path.GetFileName(dernier) : ""
+                    InitialDirectory = Path.GetDirectoryName(profilDuPlan),
+                    FileName = profilDuPlanExiste ? Path.GetFileName(profilDuPlan) : ""
                 };
                 if (d.ShowDialog() != DialogResult.OK)
                 {
@@ -71,8 +71,8 @@ namespace BellaVel.Commandes
             {
                 // In script mode, the existing drawing profile appears in angle brackets as the
                 // default. AllowSpaces keeps paths with spaces from being cut at the first space.
-                PromptResult pr = ed.GetString(new PromptStringOptions(dernierExiste
-                    ? $"\nProfil de site (fichier JSON) <{dernier}> (Entrée = ce profil) : "
+                PromptResult pr = ed.GetString(new PromptStringOptions(profilDuPlanExiste
+                    ? $"\nProfil de site (fichier JSON) <{profilDuPlan}> (Entrée = ce profil) : "
                     : "\nProfil de site (fichier JSON) : ")
                 { AllowSpaces = true });
                 // A cancelled or failed prompt returns null without printing any message.
@@ -84,7 +84,7 @@ namespace BellaVel.Commandes
                 // Empty input falls back to the drawing profile. If there is none, the input stays
                 // empty and fails the check below with the "no profile given" message.
                 if (saisi == "")
-                    saisi = dernierExiste ? dernier : "";
+                    saisi = profilDuPlanExiste ? profilDuPlan : "";
             }
             // Both branches end here. An empty string never exists as a file, so it selects the
             // first message, and any other missing path selects the second.

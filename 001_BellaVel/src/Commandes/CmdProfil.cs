@@ -78,14 +78,14 @@ namespace BellaVel.Commandes
 			Stopwatch sw = Stopwatch.StartNew();
 
 			// Fenêtre hors script et hors accoreconsole ; sinon questions en ligne de commande.
-			bool automatique = (Convert.ToInt32(Application.GetSystemVariable("CMDACTIVE")) & 4) == 0 && !Process.GetCurrentProcess().ProcessName.Equals("accoreconsole", StringComparison.OrdinalIgnoreCase);
+			bool interactif = (Convert.ToInt32(Application.GetSystemVariable("CMDACTIVE")) & 4) == 0 && !Process.GetCurrentProcess().ProcessName.Equals("accoreconsole", StringComparison.OrdinalIgnoreCase);
 			// The same Vocabulaire instance is shared by the reading and by the proposals.
 			Vocabulaire v = new Vocabulaire();
 			Lecture lecture = null;
 			bool analyse = true;
 			// Only interactive runs use the cache; script and console runs always read the drawing
 			// again. The entry must also be clean and hold a reading.
-			if (automatique && !relireForce && memoires.TryGetValue(db.UnmanagedObject, out Memoire m) && !m.Sale && m.Lecture != null)
+			if (interactif && !relireForce && memoires.TryGetValue(db.UnmanagedObject, out Memoire m) && !m.Sale && m.Lecture != null)
 			{
 				lecture = m.Lecture;
 				analyse = false;
@@ -117,7 +117,7 @@ namespace BellaVel.Commandes
 				}
 				// Only interactive readings are cached, so script runs neither read from the cache
 				// nor fill it.
-				if (automatique) Memoriser(db, lecture);
+				if (interactif) Memoriser(db, lecture);
 			}
 			// While Interruption holds Echap.Verifier, pressing Esc can abort the calculation.
 			Propositions p = new Propositions(lecture, v) { Interruption = Echap.Verifier };
@@ -130,7 +130,7 @@ namespace BellaVel.Commandes
 
 			if (!analyse) ed.WriteMessage("\nBellaVel : aucun objet ajouté ni effacé depuis la dernière analyse : lecture reprise sans relire le dessin. Si vous avez modifié des objets, cliquez « Relire le plan ».");
 			else ed.WriteMessage($"\nBellaVel : dessin lu en {sw.Elapsed.TotalSeconds:0.0} s ({lecture.NbEntites} entités, {lecture.Calques.Count} calques), sans modification.");
-			if (automatique)
+			if (interactif)
 			{
 				// Déjà analysé ce plan ? On reprend le profil existant (unité, calque des contours, site) et on rouvre la fenêtre.
 				ProfilSite existant = null;
@@ -217,8 +217,7 @@ namespace BellaVel.Commandes
 			p.UniteConfirmee = true; // l'utilisateur a confirmé : seuls les blocages (volumes) retarderont l'écriture
 			// No outline layer is passed here, so Calculer chooses it itself.
 			if (!Calculer(ed, p, u.Value)) return;
-			string compteRendu = Constructeur.CompteRendu(p);
-			ed.WriteMessage("\n" + compteRendu);
+			ed.WriteMessage("\n" + Constructeur.CompteRendu(p));
 			if (!p.Exploitable) { Refuser(doc, p, false); return; }
 
 			PromptResult pn = ed.GetString(new PromptStringOptions("\nNom du site <" + site.Nom + "> : ") { AllowSpaces = true });

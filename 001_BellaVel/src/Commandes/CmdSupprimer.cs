@@ -120,7 +120,7 @@ namespace BellaVel.Commandes
                 }).GetAwaiter().GetResult();
 
                 ed.WriteMessage($"\nBellaVel : plan « {plan.Nom} » retiré de l'espace « {espace.Nom} ». « Publier en ligne » le recréerait avec les mêmes réglages.");
-                // The report line is written only after SupprimerPages returned without throwing.
+                // The report line is written only after SupprimerPlan returned without throwing.
                 Rapport(db, $"=== BellaVel RETRAIT · {DateTime.Now:s} · espace {espace.Nom} · {plan.Nom} · {plan.Chemins.Count} version(s)");
             }
             catch (System.Exception ex)

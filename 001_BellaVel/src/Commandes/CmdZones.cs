@@ -52,7 +52,7 @@ public class CmdZones
     /// window and prompts or automatic choices.
     /// </summary>
     internal static bool SansEcran()
-        => Convert.ToInt32(Application.GetSystemVariable("CMDACTIVE")) is int c && (c & 4) != 0
+        => (Convert.ToInt32(Application.GetSystemVariable("CMDACTIVE")) & 4) != 0
         || System.Diagnostics.Process.GetCurrentProcess().ProcessName
             .Equals("accoreconsole", StringComparison.OrdinalIgnoreCase);
 
@@ -110,7 +110,7 @@ public class CmdZones
         {
             // Only closed lightweight polylines on those layers count; open ones and other entity
             // types are skipped.
-            if (tr.GetObject(id, OpenMode.ForRead) as Polyline is not { Closed: true } pl || !calques.Contains(pl.Layer)) continue;
+            if (tr.GetObject(id, OpenMode.ForRead) is not Polyline { Closed: true } pl || !calques.Contains(pl.Layer)) continue;
             // Coordinates are multiplied by f, so contours end up in the metre frame that zones
             // are read in and that areas are reported in.
             var c = Geometrie.Points(pl).Select(p => new Point2d(p.X * f, p.Y * f)).ToList();
@@ -122,7 +122,7 @@ public class CmdZones
     }
 
     /// <summary>Contrôle en rapport : zones par type, locaux affectés ou pas, locaux à cheval ou surtout hors de leur zone</summary>
-    internal static (List<string> Resume, List<(string Type, string Zone, string Local, string Constat)> Constats) Controler(
+    internal static (List<string> Resume, List<(string Type, string Local, string Handle, string Constat)> Constats) Controler(
         Database db, ProfilSite profil)
     {
         List<string> resume = [];
@@ -199,21 +199,21 @@ public class CmdZones
         // leaving it unclassified.
         if (code is null) { profil.Zones.Ignores.Add(calque); return; }
         if (code == "") return;
-        TypeZone? t2 = profil.Zones.Types.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
-        if (t2 is null)
+        TypeZone? type = profil.Zones.Types.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
+        if (type is null)
         {
             // An unknown code becomes a new type, seeded from the built-in catalogue when the code
             // is listed there. Otherwise the code serves as name, the group is "Général", there is
             // no parent and the type is not sensitive.
             Catalogue.Type? prevu = Catalogue.ParCode(code);
-            t2 = new TypeZone { Code = code.ToUpperInvariant(), Nom = prevu?.Nom ?? code,
+            type = new TypeZone { Code = code.ToUpperInvariant(), Nom = prevu?.Nom ?? code,
                 Metier = prevu?.Metier ?? "Général", Parent = prevu?.Parent ?? "", Sensible = prevu?.Sensible ?? false };
-            profil.Zones.Types.Add(t2);
+            profil.Zones.Types.Add(type);
         }
-        t2.Calques.Add(calque);
+        type.Calques.Add(calque);
         // The sensitivity flag is changed only when the caller passes one; an existing type keeps
         // its own flag otherwise.
-        if (sensible is { } s) t2.Sensible = s;
+        if (sensible is { } s) type.Sensible = s;
     }
 
     /// <summary>Classement des calques de zones : dans une fenêtre, ou automatique sans écran</summary>
@@ -240,31 +240,31 @@ public class CmdZones
         Editor ed = doc.Editor;
         Database db = doc.Database;
         if (!ChargerProfil(ed, db, out string chemin, out ProfilSite? profil)) return;
-        StringBuilder auto = new();
-        auto.AppendLine($"=== BellaVel ZONES · {DateTime.Now:s} · {Path.GetFileName(db.Filename)}");
+        StringBuilder rapport = new();
+        rapport.AppendLine($"=== BellaVel ZONES · {DateTime.Now:s} · {Path.GetFileName(db.Filename)}");
         // Without a screen the classification runs automatically and its report replaces the
         // window.
         if (SansEcran())
         {
             List<CalqueCandidat> candidats = Candidats(db, profil);
-            foreach (CalqueCandidat c in candidats) auto.AppendLine($"ZONES_CANDIDAT calque={c.Calque} deja={c.DejaType} propose={c.Propose}");
+            foreach (CalqueCandidat c in candidats) rapport.AppendLine($"ZONES_CANDIDAT calque={c.Calque} deja={c.DejaType} propose={c.Propose}");
             // Automatic mode only classifies layers that have no type yet and for which a type is
             // proposed; layers already classified keep their type, and ignored layers stay ignored.
             foreach (CalqueCandidat c in candidats.Where(c => c.DejaType == "" && c.Propose != ""
                 && profil.Zones?.Ignores.Contains(c.Calque, StringComparer.OrdinalIgnoreCase) != true))
             {
                 Classer(profil, c.Calque, c.Propose);
-                auto.AppendLine($"ZONES_CLASSEMENT calque={c.Calque} type={c.Propose} zones={c.NbZones} locaux={c.NbLocauxContenus} noms={string.Join("|", c.Noms)}");
+                rapport.AppendLine($"ZONES_CLASSEMENT calque={c.Calque} type={c.Propose} zones={c.NbZones} locaux={c.NbLocauxContenus} noms={string.Join("|", c.Noms)}");
             }
             // The profile is saved before the check, so the file holds the new classification even
             // if the check fails.
             profil.Enregistrer(chemin);
             var (resume, constats) = Controler(db, profil);
-            foreach (string l in resume) auto.AppendLine("ZONES_TYPE " + l);
-            foreach (var c in constats) auto.AppendLine($"ZONES_CONSTAT {c.Type} · {c.Zone} · {c.Constat}");
-            ed.WriteMessage("\n" + auto);
+            foreach (string l in resume) rapport.AppendLine("ZONES_TYPE " + l);
+            foreach (var c in constats) rapport.AppendLine($"ZONES_CONSTAT {c.Type} · {c.Local} · {c.Constat}");
+            ed.WriteMessage("\n" + rapport);
             // The same text goes to the command line and to the plan's report.
-            CmdRegistre.EcrireRapport(doc, auto.ToString());
+            CmdRegistre.EcrireRapport(doc, rapport.ToString());
             return;
         }
         // The window is modeless, so the command returns at once while the window stays open over
@@ -417,7 +417,7 @@ public class CmdZones
             rz["cree"] = DateTime.Now.ToString("s");
             Stockage.EcrireXrecord(tr, ext, "BELLAVEL_ZONE", rz);
             // libellé au cœur de la surface, sur le calque de la zone
-            var cœur = ((NetTopologySuite.Geometries.Geometry)LecteurZones.Polygone(contour)).InteriorPoint;
+            var cœur = LecteurZones.Polygone(contour).InteriorPoint;
             // Text height is one fifteenth of the square root of the area, kept between 0.3 and 2
             // metres, then divided by f into drawing units. For 400 m²: 20/15 ≈ 1.33 m, which is
             // about 1333 units in a millimetre drawing. For 9 m²: 0.2 m is raised to 0.3 m.
@@ -438,10 +438,10 @@ public class CmdZones
         }
         // The invariant culture keeps a dot as the decimal separator in the report line, whatever
         // the system locale.
-        string auto = string.Format(CultureInfo.InvariantCulture, "ZONE creee type={0} nom={1} aire={2:0.##} mode={3}", code, nom, aireM2, mode);
+        string rapport = string.Format(CultureInfo.InvariantCulture, "ZONE creee type={0} nom={1} aire={2:0.##} mode={3}", code, nom, aireM2, mode);
         ed.WriteMessage($"\nBellaVel : zone « {nom} » ({libelle}) créée, {aireM2:0.#} m², sur le calque BELLAVEL_ZONES_{code}. Elle sera lue à la prochaine génération de la page.");
         // Failing to append to the report file is ignored; the zone already exists in the drawing.
-        try { File.AppendAllText(CmdRegistre.Chemin(db, "_bellavel_rapport.txt"), auto + Environment.NewLine, new UTF8Encoding(false)); } catch { }
+        try { File.AppendAllText(CmdRegistre.Chemin(db, "_bellavel_rapport.txt"), rapport + Environment.NewLine, new UTF8Encoding(false)); } catch { }
     }
 
     /// <summary>Écrit les zones dans les étiquettes des locaux, après validation dans une fenêtre (hors mode sans écran)</summary>
@@ -489,12 +489,12 @@ public class CmdZones
                 return;
             }
         }
-        StringBuilder auto = new();
-        auto.AppendLine($"=== BellaVel ZONES DANS LES ÉTIQUETTES · {DateTime.Now:s} · {Path.GetFileName(db.Filename)}");
+        StringBuilder rapport = new();
+        rapport.AppendLine($"=== BellaVel ZONES DANS LES ÉTIQUETTES · {DateTime.Now:s} · {Path.GetFileName(db.Filename)}");
         // Every conflict between a label's current value and the computed one is logged, whether
         // or not it was replaced.
         foreach (EcritureEtiquettes.Changement c in plan.Changements.Where(c => c.Conflit))
-            auto.AppendLine($"ETIQUETTE_CONFLIT local={c.Local} attribut={c.Tag} actuelle={c.Ancien} calculee={c.Nouveau} remplacee={(c.Retenu ? "oui" : "non")}");
+            rapport.AppendLine($"ETIQUETTE_CONFLIT local={c.Local} attribut={c.Tag} actuelle={c.Ancien} calculee={c.Nouveau} remplacee={(c.Retenu ? "oui" : "non")}");
         int ecrits = 0, ajoutes = 0;
         // The document is locked and a transaction opened only when at least one change is kept;
         // otherwise both counts stay zero.
@@ -507,12 +507,11 @@ public class CmdZones
                 // the drawing file itself is not saved.
                 tr.Commit();
             }
-        string auto2 = $"ETIQUETTES_ZONES ecrits={ecrits} attributs_ajoutes={ajoutes} identiques={plan.Identiques} conflits={plan.Changements.Count(c => c.Conflit)} conflits_remplaces={plan.Changements.Count(c => c.Conflit && c.Retenu)} sans_etiquette={plan.SansEtiquette} locaux={plan.Locaux} types={plan.Types}";
-        auto.AppendLine(auto2);
+        rapport.AppendLine($"ETIQUETTES_ZONES ecrits={ecrits} attributs_ajoutes={ajoutes} identiques={plan.Identiques} conflits={plan.Changements.Count(c => c.Conflit)} conflits_remplaces={plan.Changements.Count(c => c.Conflit && c.Retenu)} sans_etiquette={plan.SansEtiquette} locaux={plan.Locaux} types={plan.Types}");
         ed.WriteMessage($"\nBellaVel : {ecrits} valeur(s) de zone écrite(s) dans les étiquettes ({ajoutes} attribut(s) invisible(s) ajouté(s) aux étiquettes BellaVel), {plan.Identiques} déjà à jour, {plan.SansEtiquette} local(aux) sans étiquette. Annulable par U. Le DWG n'est pas enregistré.");
         // The report is appended with UTF-8 without a byte-order mark; a write failure is ignored
         // once the labels are written.
-        try { File.AppendAllText(CmdRegistre.Chemin(db, "_bellavel_rapport.txt"), auto.ToString(), new UTF8Encoding(false)); } catch { }
+        try { File.AppendAllText(CmdRegistre.Chemin(db, "_bellavel_rapport.txt"), rapport.ToString(), new UTF8Encoding(false)); } catch { }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -575,7 +574,7 @@ public class CmdZones
         {
             foreach (ObjectId id in ps.Value.GetObjectIds())
             {
-                if (tr.GetObject(id, OpenMode.ForRead) as Polyline is not { Closed: true } pl) continue;
+                if (tr.GetObject(id, OpenMode.ForRead) is not Polyline { Closed: true } pl) continue;
                 // Contours are converted to metres, so the buffer distances above are in metres
                 // whatever the drawing unit.
                 var c = Geometrie.Points(pl).Select(p => new Point2d(p.X * f, p.Y * f)).ToList();
@@ -590,14 +589,14 @@ public class CmdZones
         // Simplifying at 2 cm drops vertices left by the buffers while keeping the shape valid.
         union = NetTopologySuite.Simplify.TopologyPreservingSimplifier.Simplify(union, 0.02);
         // Anything other than one or several polygons, such as an empty result, yields no contour.
-        if (union is not NetTopologySuite.Geometries.Polygon one)
+        if (union is not NetTopologySuite.Geometries.Polygon polygone)
         {
             // plusieurs groupes : on poursuit avec le plus grand, et on le signale à l'opérateur
             if (union is NetTopologySuite.Geometries.MultiPolygon multi)
-                one = multi.Geometries.OfType<NetTopologySuite.Geometries.Polygon>().OrderByDescending(x => x.Area).FirstOrDefault()!;
+                polygone = multi.Geometries.OfType<NetTopologySuite.Geometries.Polygon>().OrderByDescending(x => x.Area).FirstOrDefault()!;
             else return null;
         }
-        if (one is null) return null;
+        if (polygone is null) return null;
         // The operator is told when rooms formed separate groups, because only the largest becomes
         // the zone.
         if (union is NetTopologySuite.Geometries.MultiPolygon mp && mp.NumGeometries > 1)
@@ -605,7 +604,7 @@ public class CmdZones
         // Only the outer ring is used, so holes in the union are not part of the zone.
         // NetTopologySuite rings repeat the first coordinate at the end, hence the last one is
         // dropped before dividing by f back into drawing units.
-        var anneau = one.ExteriorRing.Coordinates;
+        var anneau = polygone.ExteriorRing.Coordinates;
         return anneau.Take(anneau.Length - 1).Select(c => new Point2d(c.X / f, c.Y / f)).ToList();
     }
 

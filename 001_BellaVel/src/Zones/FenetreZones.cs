@@ -62,7 +62,6 @@ public class FenetreZones : Form
 
         foreach (var (col, titre, fw) in new[] { ("type", "Type", 20), ("local", "Local", 35), ("constat", "Constat", 45) })
             constats.Columns.Add(new DataGridViewTextBoxColumn { Name = col, HeaderText = titre, ReadOnly = true, FillWeight = fw });
-        // The finding's Local holds the room's handle (its Zone, the room's description).
         constats.SelectionChanged += (s, e) => { if (constats.CurrentRow?.Tag is string h) CmdZones.ZoomerSur(doc, h); };
 
         var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
@@ -115,7 +114,7 @@ public class FenetreZones : Form
         var (resume, liste) = CmdZones.Controler(doc.Database, profil);
         bilan.Text = string.Join(Environment.NewLine, resume);
         constats.Rows.Clear();
-        foreach (var c in liste) constats.Rows[constats.Rows.Add(c.Type, c.Zone, c.Constat)].Tag = c.Local;
+        foreach (var c in liste) constats.Rows[constats.Rows.Add(c.Type, c.Local, c.Constat)].Tag = c.Handle;
         etat.Text = $"{liste.Count} constat(s).";
     }
 }
