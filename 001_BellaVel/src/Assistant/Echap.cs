@@ -104,8 +104,7 @@ public static class Echap
             }
             // Traite les messages en attente, puis consulte l'interruption d'AutoCAD.
             Application.DoEvents();
-            var interruption = demande || HostApplicationServices.Current.UserBreak();
-            return demande = interruption;
+            return demande = demande || HostApplicationServices.Current.UserBreak();
         }
         catch
         {
@@ -131,7 +130,7 @@ public static class Echap
         {
             // Returning true keeps the Escape key-down, key-up and character messages from being
             // dispatched further.
-            if ((m.Msg == WM_KEYDOWN || m.Msg == WM_KEYUP || m.Msg == WM_CHAR) && (int)(nint)m.WParam == VK_ESCAPE)
+            if ((m.Msg == WM_KEYDOWN || m.Msg == WM_KEYUP || m.Msg == WM_CHAR) && (int)m.WParam == VK_ESCAPE)
             {
                 demande = true;
                 return true;

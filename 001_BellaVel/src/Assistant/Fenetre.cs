@@ -379,7 +379,7 @@ namespace BellaVel.Assistant
 			LireGrilles();
 			// The choices are kept by block name, ignoring case. ToDictionary throws if two blocks
 			// share a name that differs only in case.
-			var ctx = p.Equipements.ToDictionary(c => c.Bloc, c => new { c.Retenu, c.Type, c.Famille, c.AttributRepere }, StringComparer.OrdinalIgnoreCase);
+			var choixAvant = p.Equipements.ToDictionary(c => c.Bloc, c => new { c.Retenu, c.Type, c.Famille, c.AttributRepere }, StringComparer.OrdinalIgnoreCase);
 			Cursor = Cursors.WaitCursor;
 			try
 			{
@@ -397,7 +397,7 @@ namespace BellaVel.Assistant
 			// Blocks that still exist after the recalculation get back their earlier checkbox,
 			// type, family and marker. New blocks keep their computed defaults.
 			foreach (var c in p.Equipements)
-				if (ctx.TryGetValue(c.Bloc, out var old)) { c.Retenu = old.Retenu; c.Type = old.Type; c.Famille = old.Famille; c.AttributRepere = old.AttributRepere; }
+				if (choixAvant.TryGetValue(c.Bloc, out var choix)) { c.Retenu = choix.Retenu; c.Type = choix.Type; c.Famille = choix.Famille; c.AttributRepere = choix.AttributRepere; }
 			foreach (var l in p.Bati) if (decoches.Contains((gBati, l.Calque))) l.Retenu = false;
 			foreach (var l in p.Fond) if (decoches.Contains((gFond, l.Calque))) l.Retenu = false;
 			Cursor = Cursors.Default;

@@ -13,7 +13,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace BellaVel.Assistant
 {
-    public class FenetreSensible : System.Windows.Forms.Form
+    public class FenetreSensible : Form
     {
         /// <summary>
         /// Built from CheckedItems at each read, so it includes layers added by hand and any change
@@ -21,7 +21,7 @@ namespace BellaVel.Assistant
         /// </summary>
         public List<CandidatSensible> Coches
         {
-            get { return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<CandidatSensible>(liste.CheckedItems)); }
+            get { return liste.CheckedItems.Cast<CandidatSensible>().ToList(); }
         }
         /// <summary>
         /// Keeps every list item not currently checked, so Coches and Decoches together cover the
@@ -31,9 +31,8 @@ namespace BellaVel.Assistant
         {
             get
             {
-                return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-                    System.Linq.Enumerable.Cast<CandidatSensible>(liste.Items),
-                    c => !liste.CheckedItems.Contains(c)));
+                return liste.Items.Cast<CandidatSensible>()
+                    .Where(c => !liste.CheckedItems.Contains(c)).ToList();
             }
         }
 
@@ -54,42 +53,42 @@ namespace BellaVel.Assistant
         {
             this.candidats = candidats;
             Text = "BellaVel : éléments sensibles, exclus de la page web";
-            FormBorderStyle = System.Windows.Forms.FormBorderStyle.Sizable;
+            FormBorderStyle = FormBorderStyle.Sizable;
             MinimizeBox = false;
             ShowInTaskbar = false;
-            StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+            StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new System.Drawing.Size(640, 560);
             MinimumSize = new System.Drawing.Size(520, 420);
             Font = new System.Drawing.Font("Segoe UI", 9F);
 
-            var info = new Label { Dock = System.Windows.Forms.DockStyle.Top, Height = 78,
-                Padding = new System.Windows.Forms.Padding(12, 10, 12, 0),
+            var info = new Label { Dock = DockStyle.Top, Height = 78,
+                Padding = new Padding(12, 10, 12, 0),
                 Text = "Plan : " + plan + "\nCe qui est coché ne sera jamais écrit dans la page web, ni sur ce poste ni en ligne : ni traits, ni équipements, ni noms. " +
                        "BellaVel propose cochée la sûreté (vidéo, accès, intrusion…). SSI, réseaux et noms de locaux sont proposés décochés : à vous de choisir."
             };
 
-            var ajout = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Bottom, Height = 40, Padding = new System.Windows.Forms.Padding(12, 6, 12, 6) };
+            var ajout = new Panel { Dock = DockStyle.Bottom, Height = 40, Padding = new Padding(12, 6, 12, 6) };
             var lbl = new Label { Text = "Ajouter un calque :", AutoSize = true, Location = new System.Drawing.Point(12, 12) };
             cCalques.Location = new System.Drawing.Point(130, 8);
             cCalques.Width = 330;
             // Layer names are shown sorted with the default string comparer.
-            foreach (string c in System.Linq.Enumerable.OrderBy(tousLesCalques, x => x)) cCalques.Items.Add(c);
+            foreach (string c in tousLesCalques.OrderBy(x => x)) cCalques.Items.Add(c);
             var btAjouter = new Button { Text = "Ajouter comme sensible", Location = new System.Drawing.Point(470, 7), Width = 158 };
             ajout.Controls.AddRange(new Control[] { lbl, cCalques, btAjouter });
 
             // RightToLeft places the first control added, Valider, at the right edge. The 40-pixel
             // right margin on btTout sets it apart from Annuler.
-            var pied = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Bottom, Height = 48, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, Padding = new System.Windows.Forms.Padding(8, 8, 8, 6), WrapContents = false };
-            var btValider = new Button { Text = "Valider", DialogResult = System.Windows.Forms.DialogResult.OK, Width = 120, Height = 30, Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold) };
-            var btAnnuler = new Button { Text = "Annuler", DialogResult = System.Windows.Forms.DialogResult.Cancel, Width = 110, Height = 30 };
-            var btTout = new Button { Text = "Tout décocher", Width = 120, Height = 30, Margin = new System.Windows.Forms.Padding(3, 3, 40, 3) };
+            var pied = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(8, 8, 8, 6), WrapContents = false };
+            var btValider = new Button { Text = "Valider", DialogResult = DialogResult.OK, Width = 120, Height = 30, Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Bold) };
+            var btAnnuler = new Button { Text = "Annuler", DialogResult = DialogResult.Cancel, Width = 110, Height = 30 };
+            var btTout = new Button { Text = "Tout décocher", Width = 120, Height = 30, Margin = new Padding(3, 3, 40, 3) };
             pied.Controls.AddRange(new Control[] { btValider, btAnnuler, btTout });
             // Enter triggers Valider and Escape triggers Annuler. Each button's DialogResult
             // closes the dialog with that result.
             AcceptButton = btValider; CancelButton = btAnnuler;
 
-            liste.Dock = System.Windows.Forms.DockStyle.Fill;
-            var zone = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Fill, Padding = new System.Windows.Forms.Padding(12, 4, 12, 4) };
+            liste.Dock = DockStyle.Fill;
+            var zone = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12, 4, 12, 4) };
             zone.Controls.Add(liste);
             // Docking is laid out from the last control added back to the first. So info takes the
             // top, pied the bottom, ajout sits just above pied, and zone fills what is left.
@@ -111,8 +110,7 @@ namespace BellaVel.Assistant
                 // Looks only among "calque" candidates and ignores case. Typing "video" when a
                 // "VIDEO" layer is listed rechecks that entry instead of adding a duplicate. In
                 // that case the typed text is left in the box.
-                CandidatSensible deja = System.Linq.Enumerable.FirstOrDefault(
-                    System.Linq.Enumerable.Cast<CandidatSensible>(liste.Items),
+                CandidatSensible deja = liste.Items.Cast<CandidatSensible>().FirstOrDefault(
                     c => c.Genre == "calque" && c.Valeur.Equals(nom, StringComparison.OrdinalIgnoreCase));
                 if (deja != null) { liste.SetItemChecked(liste.Items.IndexOf(deja), true); return; }
                 var ajoute = new CandidatSensible { Genre = "calque", Valeur = nom, Famille = "Choisi", Coche = true };

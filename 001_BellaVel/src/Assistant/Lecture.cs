@@ -276,10 +276,10 @@ namespace BellaVel.Assistant
                     break;
 
                 case Face fa:
-                    List<Point2d> grains = new List<Point2d>();
-                    for (short i = 0; i < 4; i++) { Point3d s = fa.GetVertexAt(i); grains.Add(new Point2d(s.X, s.Y)); }
-                    grains.Add(grains[0]);
-                    Ajouter(st, grains);
+                    List<Point2d> sommets = new List<Point2d>();
+                    for (short i = 0; i < 4; i++) { Point3d s = fa.GetVertexAt(i); sommets.Add(new Point2d(s.X, s.Y)); }
+                    sommets.Add(sommets[0]);
+                    Ajouter(st, sommets);
                     break;
 
                 default:

@@ -80,10 +80,10 @@ public class Vocabulaire
 
         // Second vocabulaire : les TYPES dans une famille. Fichier propre,
         // chargé séparément — même moule pour les deux.
-        using var doc2 = JsonDocument.Parse(Ressource("familles_equipements.json"));
+        using var docFamilles = JsonDocument.Parse(Ressource("familles_equipements.json"));
         // Each type takes its family and role from the enclosing entry, and one GroupeType is made
         // per type.
-        foreach (var f in doc2.RootElement.GetProperty("familles").EnumerateArray())
+        foreach (var f in docFamilles.RootElement.GetProperty("familles").EnumerateArray())
             foreach (var t in f.GetProperty("types").EnumerateArray())
             {
                 var gt = new GroupeType
