@@ -126,8 +126,8 @@ namespace BellaVel.Commandes
             // Case-insensitive so profile names match layer names regardless of case; the add-in's
             // own room and label layers are always treated as building.
             HashSet<string> bati = new HashSet<string>(profil.Bati.Calques, StringComparer.OrdinalIgnoreCase);
-            bati.Add("BELLAVEL_LOCAUX");
-            bati.Add("BELLAVEL_ETIQUETTES");
+            bati.Add(CmdLocal.Calque);
+            bati.Add(CmdLocal.CalqueEtiquettes);
             // Checks the profile's own list, not bati, because bati always holds the two added
             // layers.
             if (profil.Bati.Calques.Count == 0)
@@ -151,7 +151,7 @@ namespace BellaVel.Commandes
                         // Hatch layers are turned off even when listed as building, except
                         // BELLAVEL_LOCAUX.
                         if (calquesHachures.Contains(ltr.Name)
-                            && !ltr.Name.Equals("BELLAVEL_LOCAUX", StringComparison.OrdinalIgnoreCase))
+                            && !ltr.Name.Equals(CmdLocal.Calque, StringComparison.OrdinalIgnoreCase))
                         {
                             // Only layers that were on are counted, so eteints counts actual
                             // changes.

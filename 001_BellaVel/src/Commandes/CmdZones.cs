@@ -87,7 +87,7 @@ public class CmdZones
     {
         // The comparison ignores case, so layer names from the profile match drawing layers
         // whatever their case; the two add-on layers are always excluded.
-        var exclus = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "BELLAVEL_LOCAUX", "BELLAVEL_ETIQUETTES" };
+        var exclus = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { CmdLocal.Calque, CmdLocal.CalqueEtiquettes };
         exclus.UnionWith(profil.Bati.Calques);
         // Fond may be absent from the profile; an empty collection then adds nothing.
         exclus.UnionWith(profil.Fond?.Calques ?? []);
@@ -103,7 +103,7 @@ public class CmdZones
     {
         // Rooms are read from the add-on's own room layer plus the contour layer the profile
         // names, if any.
-        var calques = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "BELLAVEL_LOCAUX" };
+        var calques = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { CmdLocal.Calque };
         if (!string.IsNullOrWhiteSpace(profil.Locaux.CalqueContours)) calques.Add(profil.Locaux.CalqueContours!);
         var res = new List<(string, List<Point2d>)>();
         foreach (ObjectId id in (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead))
@@ -554,7 +554,7 @@ public class CmdZones
 
     private static List<Point2d>? DepuisLocaux(Editor ed, Database db, ProfilSite profil, double f)
     {
-        List<string> calques = ["BELLAVEL_LOCAUX"];
+        List<string> calques = [CmdLocal.Calque];
         if (!string.IsNullOrWhiteSpace(profil.Locaux.CalqueContours)) calques.Add(profil.Locaux.CalqueContours!);
         SelectionFilter filtre = new(
         [

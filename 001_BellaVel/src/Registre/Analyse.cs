@@ -166,7 +166,7 @@ namespace BellaVel.Registre
             // attached. Executer then refuses such a contour as a target for creation.
             var o = new Occurrence
             {
-                Objet = pl, Kind = "local", Type = "local",
+                Objet = pl, Kind = Schema.KindLocal, Type = "local",
                 Handle = pl.Handle.ToString(),
                 X = points.Count >= 3 ? Geometrie.Centre(points).X : 0,
                 Y = points.Count >= 3 ? Geometrie.Centre(points).Y : 0,
@@ -200,34 +200,34 @@ namespace BellaVel.Registre
         {
             // The root dictionary is created only when writing. Otherwise it may be null, and then
             // every sub-dictionary and META stay null too.
-            DBDictionary racine = Stockage.Dictionnaire(tr, db.NamedObjectsDictionaryId, "BELLAVEL", ecrire);
+            DBDictionary racine = Stockage.Dictionnaire(tr, db.NamedObjectsDictionaryId, Schema.Racine, ecrire);
             DBDictionary dEq = null, dLoc = null, dRep = null;
             Enregistrement meta = null;
             if (racine != null)
             {
-                meta = Stockage.LireXrecord(tr, racine, "META");
+                meta = Stockage.LireXrecord(tr, racine, Schema.Meta);
                 // An ordinal string comparison against "1" decides. The throw happens before this
                 // method writes any record.
-                if (meta != null && string.CompareOrdinal(meta["schema_version"], "1") > 0)
+                if (meta != null && string.CompareOrdinal(meta[Schema.SchemaVersion], Schema.Version) > 0)
                     throw new InvalidOperationException(
-                        $"Registre au format {meta["schema_version"]}, plus récent que ce plugin ({"1"}) : rien n'est modifié.");
+                        $"Registre au format {meta[Schema.SchemaVersion]}, plus récent que ce plugin ({Schema.Version}) : rien n'est modifié.");
                 // The first writing run creates META. Its document_id becomes the
                 // owner_document_id of every entity created without an existing link.
                 if (meta == null && ecrire)
                 {
                     meta = new Enregistrement();
-                    meta["schema_version"] = "1";
-                    meta["site_id"] = siteId;
-                    meta["document_id"] = Guid.NewGuid().ToString("N");
-                    meta["cree_le"] = DateTime.Now.ToString("s");
-                    Stockage.EcrireXrecord(tr, racine, "META", meta);
+                    meta[Schema.SchemaVersion] = Schema.Version;
+                    meta[Schema.SiteId] = siteId;
+                    meta[Schema.DocumentId] = Guid.NewGuid().ToString("N");
+                    meta[Schema.CreeLe] = DateTime.Now.ToString("s");
+                    Stockage.EcrireXrecord(tr, racine, Schema.Meta, meta);
                 }
-                dEq = Stockage.Dictionnaire(tr, racine.ObjectId, "EQUIPEMENTS", ecrire);
-                dLoc = Stockage.Dictionnaire(tr, racine.ObjectId, "LOCAUX", ecrire);
-                dRep = Stockage.Dictionnaire(tr, racine.ObjectId, "REPRESENTATIONS", ecrire);
+                dEq = Stockage.Dictionnaire(tr, racine.ObjectId, Schema.Equipements, ecrire);
+                dLoc = Stockage.Dictionnaire(tr, racine.ObjectId, Schema.Locaux, ecrire);
+                dRep = Stockage.Dictionnaire(tr, racine.ObjectId, Schema.Representations, ecrire);
             }
             // Stays empty when there is no META.
-            DocumentId = meta?["document_id"] ?? "";
+            DocumentId = meta?[Schema.DocumentId] ?? "";
 
             // Keyed by representation id. The matching below mutates these records in place before
             // writing them back.
@@ -282,7 +282,7 @@ namespace BellaVel.Registre
                 }
                 // The indexer returns "" for a missing key, so links without a representation id
                 // group together under "".
-                string idRep = o.Lien["representation_id"];
+                string idRep = o.Lien[Schema.RepresentationId];
                 if (!parRepresentation.TryGetValue(idRep, out var liste))
                     parRepresentation[idRep] = liste = new List<Occurrence>();
                 liste.Add(o);
@@ -307,7 +307,7 @@ namespace BellaVel.Registre
                 // The holder whose handle equals the stored one is the original. For example, in a
                 // group of three where one handle matches, that one is present and the other two
                 // are copies.
-                var original = groupe.Value.FirstOrDefault(o => o.Handle == rep["handle"]);
+                var original = groupe.Value.FirstOrDefault(o => o.Handle == rep[Schema.Handle]);
                 // Le handle enregistré a disparu mais une seule occurrence porte cette représentation :
                 // on la rattache en mettant le handle à jour.
                 bool enSecours = false;
@@ -317,8 +317,8 @@ namespace BellaVel.Registre
                 if (original == null && groupe.Value.Count == 1)
                 {
                     original = groupe.Value[0];
-                    Rattaches.Add(Decrire(original) + " (ancien handle " + rep["handle"] + ")");
-                    rep["handle"] = original.Handle;
+                    Rattaches.Add(Decrire(original) + " (ancien handle " + rep[Schema.Handle] + ")");
+                    rep[Schema.Handle] = original.Handle;
                     enSecours = true;
                 }
                 foreach (var o in groupe.Value.Where(o => !ReferenceEquals(o, original)))
@@ -331,22 +331,22 @@ namespace BellaVel.Registre
                 Presents.Add(original);
                 bool aEcrire = enSecours;
                 // A record previously marked missing is flipped back and reported as reappeared.
-                if (rep["etat"] == "manquante") { rep["etat"] = "presente"; Reapparues.Add(Decrire(original)); aEcrire = true; }
+                if (rep[Schema.Etat] == Schema.EtatManquante) { rep[Schema.Etat] = Schema.EtatPresente; Reapparues.Add(Decrire(original)); aEcrire = true; }
                 // For example, stored (10 ; 5) and found at (12 ; 5) reports "de (10 ; 5)" and
                 // stores the new coordinates.
                 if (!MemePosition(rep, original))
                 {
-                    Deplaces.Add($"{Decrire(original)} de ({rep["x"]} ; {rep["y"]})");
-                    rep["x"] = Nombre(original.X);
-                    rep["y"] = Nombre(original.Y);
+                    Deplaces.Add($"{Decrire(original)} de ({rep[Schema.X]} ; {rep[Schema.Y]})");
+                    rep[Schema.X] = Nombre(original.X);
+                    rep[Schema.Y] = Nombre(original.Y);
                     aEcrire = true;
                 }
                 else Retrouves.Add(Decrire(original));
                 // Attribute differences are only reported; the stored attributs_lus is never
                 // updated here. A room's labels are read only with a label block, so without one
                 // there is nothing to compare.
-                if (rep["attributs_lus"] != original.Attributs && (original.Kind != "local" || reglesLocaux != null && reglesLocaux.BlocEtiquette != ""))
-                    Divergences.Add($"{Decrire(original)} : registre [{rep["attributs_lus"]}] / dessin [{original.Attributs}]");
+                if (rep[Schema.AttributsLus] != original.Attributs && (original.Kind != Schema.KindLocal || reglesLocaux != null && reglesLocaux.BlocEtiquette != ""))
+                    Divergences.Add($"{Decrire(original)} : registre [{rep[Schema.AttributsLus]}] / dessin [{original.Attributs}]");
                 // The record is rewritten only when the handle, state or position changed and
                 // writing is on.
                 if (aEcrire && ecrire) Stockage.EcrireXrecord(tr, dRep, groupe.Key, rep);
@@ -357,9 +357,9 @@ namespace BellaVel.Registre
             {
                 // Records already marked missing are skipped, so each disappearance is reported
                 // only once.
-                if (vus.Contains(kv.Key) || kv.Value["etat"] == "manquante") continue;
-                Manquantes.Add($"{kv.Value["bloc"]} handle {kv.Value["handle"]} ({kv.Value["entity_kind"]} {Court(kv.Value["entity_id"])} conservé)");
-                if (ecrire) { kv.Value["etat"] = "manquante"; Stockage.EcrireXrecord(tr, dRep, kv.Key, kv.Value); }
+                if (vus.Contains(kv.Key) || kv.Value[Schema.Etat] == Schema.EtatManquante) continue;
+                Manquantes.Add($"{kv.Value[Schema.Bloc]} handle {kv.Value[Schema.Handle]} ({kv.Value[Schema.EntityKind]} {Court(kv.Value[Schema.EntityId])} conservé)");
+                if (ecrire) { kv.Value[Schema.Etat] = Schema.EtatManquante; Stockage.EcrireXrecord(tr, dRep, kv.Key, kv.Value); }
             }
 
             // New items are always listed, but are created only when creerNouveaux survived the
@@ -389,7 +389,7 @@ namespace BellaVel.Registre
                     else
                     {
                         Creer(tr, dEq, dLoc, dRep, meta, o, o.Lien);
-                        Resolues.Add(Decrire(o) + " -> représentation supplémentaire de " + Court(o.Lien["entity_id"]));
+                        Resolues.Add(Decrire(o) + " -> représentation supplémentaire de " + Court(o.Lien[Schema.EntityId]));
                     }
                     Presents.Add(o);
                 }
@@ -412,8 +412,8 @@ namespace BellaVel.Registre
         {
             // With an existing link, the entity id and owner come from it and no entity record is
             // written. Otherwise a fresh 32-hex-digit GUID is used, owned by this document.
-            string entiteId = lienExistant?["entity_id"] ?? Guid.NewGuid().ToString("N");
-            string proprietaire = lienExistant?["owner_document_id"] ?? meta["document_id"];
+            string entiteId = lienExistant?[Schema.EntityId] ?? Guid.NewGuid().ToString("N");
+            string proprietaire = lienExistant?[Schema.OwnerDocumentId] ?? meta[Schema.DocumentId];
             string idRep = Guid.NewGuid().ToString("N");
             string maintenant = DateTime.Now.ToString("s");
 
@@ -421,47 +421,47 @@ namespace BellaVel.Registre
             {
                 var e = new Enregistrement
                 {
-                    ["entity_id"] = entiteId
+                    [Schema.EntityId] = entiteId
                 };
                 // Rooms store their label fields, and equipment stores its type, family and
                 // identifier. Both are flagged "a_controler" for checking.
-                if (o.Kind == "local")
+                if (o.Kind == Schema.KindLocal)
                 {
-                    e["repere"] = o.Repere;
-                    e["nom"] = o.Nom;
-                    e["surface_etiquette"] = o.SurfaceEtiquette;   // indicative
+                    e[Schema.Repere] = o.Repere;
+                    e[Schema.NomLocal] = o.Nom;
+                    e[Schema.SurfaceEtiquette] = o.SurfaceEtiquette;   // indicative
                 }
                 else
                 {
-                    e["type"] = o.Type;
-                    e["famille"] = o.Famille;
-                    e["repere"] = o.Repere;
+                    e[Schema.Type] = o.Type;
+                    e[Schema.Famille] = o.Famille;
+                    e[Schema.Repere] = o.Repere;
                     // Le cycle de vie n'est pas connu à la création.
-                    e["cycle_de_vie"] = "inconnu";
+                    e[Schema.CycleDeVie] = Schema.CycleInconnu;
                 }
-                e["verification"] = "a_controler";
+                e[Schema.Verification] = Schema.VerifAControler;
                 // For example, "DWG, bloc POMPE, handle 2A3" records which object produced the
                 // entity.
-                e["provenance"] = "DWG, " + (o.Kind == "local" ? "contour" : "bloc " + o.Bloc) + ", handle " + o.Handle;
-                e["cree_le"] = maintenant;
-                Stockage.EcrireXrecord(tr, o.Kind == "local" ? dLoc : dEq, entiteId, e);
+                e[Schema.Provenance] = "DWG, " + (o.Kind == Schema.KindLocal ? "contour" : "bloc " + o.Bloc) + ", handle " + o.Handle;
+                e[Schema.CreeLe] = maintenant;
+                Stockage.EcrireXrecord(tr, o.Kind == Schema.KindLocal ? dLoc : dEq, entiteId, e);
             }
 
             // The position is stored in round-trip form so that MemePosition can compare it on
             // later runs.
             var r = new Enregistrement
             {
-                ["representation_id"] = idRep,
-                ["entity_kind"] = o.Kind,
-                ["entity_id"] = entiteId,
-                ["owner_document_id"] = proprietaire,
-                ["handle"] = o.Handle,
-                ["bloc"] = o.Kind == "local" ? "contour" : o.Bloc,
-                ["x"] = Nombre(o.X),
-                ["y"] = Nombre(o.Y),
-                ["attributs_lus"] = o.Attributs,
-                ["etat"] = "presente",
-                ["cree_le"] = maintenant
+                [Schema.RepresentationId] = idRep,
+                [Schema.EntityKind] = o.Kind,
+                [Schema.EntityId] = entiteId,
+                [Schema.OwnerDocumentId] = proprietaire,
+                [Schema.Handle] = o.Handle,
+                [Schema.Bloc] = o.Kind == Schema.KindLocal ? "contour" : o.Bloc,
+                [Schema.X] = Nombre(o.X),
+                [Schema.Y] = Nombre(o.Y),
+                [Schema.AttributsLus] = o.Attributs,
+                [Schema.Etat] = Schema.EtatPresente,
+                [Schema.CreeLe] = maintenant
             };
             Stockage.EcrireXrecord(tr, dRep, idRep, r);
 
@@ -469,12 +469,12 @@ namespace BellaVel.Registre
             // the new representation.
             var lien = new Enregistrement
             {
-                ["schema_version"] = "1",
-                ["site_id"] = meta["site_id"],
-                ["entity_kind"] = o.Kind,
-                ["entity_id"] = entiteId,
-                ["owner_document_id"] = proprietaire,
-                ["representation_id"] = idRep
+                [Schema.SchemaVersion] = Schema.Version,
+                [Schema.SiteId] = meta[Schema.SiteId],
+                [Schema.EntityKind] = o.Kind,
+                [Schema.EntityId] = entiteId,
+                [Schema.OwnerDocumentId] = proprietaire,
+                [Schema.RepresentationId] = idRep
             };
             // Le lien est posé sur l'objet du dessin.
             Stockage.EcrireLien(tr, o.Objet, lien);
@@ -487,7 +487,7 @@ namespace BellaVel.Registre
             regles.TryGetValue(nom, out var regle);
             var o = new Occurrence
             {
-                Objet = br, Kind = "equipement", Bloc = nom,
+                Objet = br, Kind = Schema.KindEquipement, Bloc = nom,
                 Type = string.IsNullOrWhiteSpace(regle?.Type) ? nom : regle.Type,   // profil absent : le nom du bloc
                 Famille = regle?.Famille ?? "",
                 Handle = br.Handle.ToString(), X = br.Position.X, Y = br.Position.Y
@@ -502,12 +502,12 @@ namespace BellaVel.Registre
                 string valeur = ar.TextString ?? "";
                 paires.Add(ar.Tag + "=" + valeur.Replace("|", "¦"));
                 // Repère désigné par le profil d'abord ; à défaut, la liste historique des noms courants.
-                bool repere = regle != null && regle.AttributRepere != ""
+                bool estRepere = regle != null && regle.AttributRepere != ""
                     ? string.Equals(ar.Tag, regle.AttributRepere, StringComparison.OrdinalIgnoreCase)
                     : AttributsRepere.Contains(ar.Tag.ToUpperInvariant());
                 // The first matching tag sets the identifier while Repere is still empty, using
                 // its trimmed value.
-                if (o.Repere == "" && repere) o.Repere = valeur.Trim();
+                if (o.Repere == "" && estRepere) o.Repere = valeur.Trim();
             }
             paires.Sort(StringComparer.Ordinal);   // ordre indépendant de celui des attributs dans le bloc
             o.Attributs = string.Join("|", paires);
@@ -527,8 +527,8 @@ namespace BellaVel.Registre
         {
             // Coordinates that cannot be parsed count as a move, so the record is rewritten with
             // valid numbers.
-            if (!double.TryParse(rep["x"], NumberStyles.Float, CultureInfo.InvariantCulture, out double x)) return false;
-            if (!double.TryParse(rep["y"], NumberStyles.Float, CultureInfo.InvariantCulture, out double y)) return false;
+            if (!double.TryParse(rep[Schema.X], NumberStyles.Float, CultureInfo.InvariantCulture, out double x)) return false;
+            if (!double.TryParse(rep[Schema.Y], NumberStyles.Float, CultureInfo.InvariantCulture, out double y)) return false;
             return Math.Abs(x - o.X) <= TolerancePosition && Math.Abs(y - o.Y) <= TolerancePosition;
         }
 
@@ -545,7 +545,7 @@ namespace BellaVel.Registre
         /// For example, "POMPE handle 2A3 repère P1". Rooms print "local", and the identifier part
         /// is omitted when it is empty.
         /// </summary>
-        private static string Decrire(Occurrence o) => (o.Kind == "local" ? "local" : o.Type)
+        private static string Decrire(Occurrence o) => (o.Kind == Schema.KindLocal ? "local" : o.Type)
             + " handle " + o.Handle + (o.Repere != "" ? " repère " + o.Repere : "");
     }
 

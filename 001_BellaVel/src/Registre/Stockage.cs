@@ -67,9 +67,9 @@ public static class Stockage
     }
 
     /// <summary>Énumère tous les enregistrements d’un dictionnaire sous forme cle -> Enregistrement.</summary>
-    public static System.Collections.Generic.Dictionary<string, Enregistrement> Tout(Transaction tr, DBDictionary dict)
+    public static Dictionary<string, Enregistrement> Tout(Transaction tr, DBDictionary dict)
     {
-        var res = new System.Collections.Generic.Dictionary<string, Enregistrement>();
+        var res = new Dictionary<string, Enregistrement>();
         if (dict == null)
             return res;
         foreach (DBDictionaryEntry entree in dict)
@@ -90,7 +90,7 @@ public static class Stockage
         if (obj.ExtensionDictionary.IsNull)
             return null;
         var dict = (DBDictionary)tr.GetObject(obj.ExtensionDictionary, OpenMode.ForRead);
-        return LireXrecord(tr, dict, "BELLAVEL_LIEN");
+        return LireXrecord(tr, dict, Schema.CleLien);
     }
 
     /// <summary>Écriture du lien d’un objet (dictionnaire d’extension, créé au besoin).</summary>
@@ -104,6 +104,6 @@ public static class Stockage
             obj.CreateExtensionDictionary();
         }
         var dict = (DBDictionary)tr.GetObject(obj.ExtensionDictionary, OpenMode.ForWrite);
-        EcrireXrecord(tr, dict, "BELLAVEL_LIEN", lien);
+        EcrireXrecord(tr, dict, Schema.CleLien, lien);
     }
 }
