@@ -10,9 +10,9 @@ using System.Globalization;
 namespace BellaVel.Page;
 
 /// <summary>
-/// La vignette de la page. Elle rend en JSON le bâti des axes, relu
+/// La vignette de la page. Elle rend en JSON le bâti, relu
 /// depuis son tracé, et la silhouette des locaux. Les points sont
-/// regroupés par une tolérance qui grossit jusqu'à ce que le jeton
+/// regroupés par une tolérance qui grossit jusqu'à ce que le JSON
 /// tienne sous le plafond ; sinon, rien n'est rendu.
 /// </summary>
 public static class Vignette
@@ -25,7 +25,7 @@ public static class Vignette
     public static string? Construire(string bati, IEnumerable<List<double[]>> locaux, double[] vb)
     {
         if (vb == null || vb.Length != 4) return null;
-        var axes = Lire(bati ?? "");
+        var traitsBati = Lire(bati ?? "");
         var pieces = (locaux ?? Enumerable.Empty<List<double[]>>())
             .Where(p => p != null && p.Count >= 3)
             .ToList();
@@ -34,8 +34,8 @@ public static class Vignette
         double tol = Math.Max(vb[2], vb[3]) / 500.0;
         for (int essai = 0; essai < 8; essai++)
         {
-            string b = Chemin(axes, tol, false);
-            string l = Chemin(pieces.Select(p => p.ToList()).ToList(), tol, true);
+            string b = Chemin(traitsBati, tol, false);
+            string l = Chemin(pieces, tol, true);
             string j = "{\"vb\":[" + string.Join(",", vb.Select(v => F(v, 2))) +
                        "],\"b\":\"" + b + "\",\"l\":\"" + l + "\"}";
             if (j.Length <= Plafond) return j;

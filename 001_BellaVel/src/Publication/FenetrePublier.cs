@@ -104,7 +104,7 @@ namespace BellaVel.Publication
         /// Replaced on every space change; it stays empty until a load succeeds, so Indiquer then
         /// shows no hint.
         /// </summary>
-        private System.Collections.Generic.List<EspaceClient.Classement> classements = new();
+        private List<EspaceClient.Classement> classements = new();
 
         // panneau connexion, panneau publication (un seul visible à la fois)
         private readonly Panel pConnexion = new(), pPublier = new();
@@ -164,7 +164,7 @@ namespace BellaVel.Publication
         private async Task ChargerClassements()
         {
             // Reset first so a failed or absent load never leaves entries from the previous space.
-            classements = new System.Collections.Generic.List<EspaceClient.Classement>();
+            classements = new List<EspaceClient.Classement>();
             if (cEspace.SelectedItem is Espace esp)
                 try { var lus = await client.Classements(esp, annulation.Token); if (cEspace.SelectedItem == esp) classements = lus; }
                 catch (Exception) { /* liste facultative : la saisie reste libre */ }

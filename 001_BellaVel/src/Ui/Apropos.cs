@@ -30,6 +30,7 @@ public static class Contact
     public const string Telephone = "01 23 45 67 89";
     public const string Email = "hello@calmelor.example";
     public const string Site = "https://calmelor.example";
+    public const string Espace = "https://espace.calmelor.example";
     public const string Siren = "000 000 000";
     public const string Adresse = "1 rue de l'Exemple, Villexemple";
     public const string Phase = "en développement";
@@ -49,7 +50,7 @@ public static class Contact
         $"BellaVel {Version} ({Phase})\n" +
         $"{Nom} · {Societe} ({Forme})\n" +
         $"Tél. {Telephone} · {Email}\n" +
-        $"{Site.Replace("https://", "")} · espace client {"https://espace.calmelor.example".Replace("https://", "")}\n" +
+        $"{Site.Replace("https://", "")} · espace client {Espace.Replace("https://", "")}\n" +
         $"SIREN {Siren} · {Adresse}";
 
     public static void Ouvrir(string lien)
@@ -76,7 +77,7 @@ public class CmdAPropos
         bool console = Process.GetCurrentProcess().ProcessName.Equals("accoreconsole", StringComparison.OrdinalIgnoreCase);
         if (modal || console)
         {
-            ed?.WriteMessage($"\n{Contact.Texte.Replace("\n", "\n")}");
+            ed?.WriteMessage("\n" + Contact.Texte);
             return;
         }
         Montrer();
@@ -155,13 +156,13 @@ public class FenetreAPropos : Form
             y += 24;
         }
 
-        Ligne("Contact", "Camille Durand · Calmelor (EURL)");
+        Ligne("Contact", $"{Contact.Nom} · {Contact.Societe} ({Contact.Forme})");
         // The tel target drops the spaces from the displayed number.
         Ligne("Téléphone", Contact.Telephone, "tel:" + Contact.Telephone.Replace(" ", ""));
         // The subject is URL-escaped, so with version 0.2.0 it is sent as BellaVel%200.2.0.
         Ligne("Email", Contact.Email, "mailto:" + Contact.Email + "?subject=" + Uri.EscapeDataString("BellaVel " + Contact.Version));
         Ligne("Site", Contact.Site.Replace("https://", ""), Contact.Site);
-        Ligne("Espace client", "https://espace.calmelor.example".Replace("https://", ""), "https://espace.calmelor.example");
+        Ligne("Espace client", Contact.Espace.Replace("https://", ""), Contact.Espace);
         Controls.Add(new Label
         {
             Text = $"SIREN {Contact.Siren} · {Contact.Adresse}", ForeColor = Color.Gray,

@@ -59,7 +59,7 @@ public class LecteurZones
     /// Outline in metres, plus the name and type read from its stored mark, both empty when none is
     /// found.
     /// </summary>
-    private class Polyline2
+    private class ContourLu
     {
         public ObjectId Id;
         public string Handle = "";
@@ -69,7 +69,7 @@ public class LecteurZones
     }
 
     private readonly List<Texte> textes = new();
-    private readonly List<(Polyline2 Poly, string Calque)> polylignes = new();
+    private readonly List<(ContourLu Poly, string Calque)> polylignes = new();
     /// <summary>
     /// Metres per drawing unit, set by Lire and used by Ajouter and Centre, so they must not be
     /// called before it.
@@ -179,7 +179,7 @@ public class LecteurZones
         // Sommet de fermeture dupliqué : on n'en garde pas deux fois le sommet.
         if (pts.Count >= 4 && pts[0].GetDistanceTo(pts[^1]) <= FermeAlOeil) pts.RemoveAt(pts.Count - 1);
         if (pts.Count < 3 || Geometrie.Aire(pts) < 0.5) return;   // seuil 0,5 m² : ignore les hachures de coupe fines
-        var pl = new Polyline2
+        var pl = new ContourLu
         {
             Id = id, Handle = e.Handle.ToString(), Pts = pts
         };
@@ -245,7 +245,7 @@ public class LecteurZones
     }
 
     /// <summary>Lit l'inscription BellaVel posée sur la zone, le cas échéant.</summary>
-    private static void LireMarque(Transaction tr, Entity e, Polyline2 z)
+    private static void LireMarque(Transaction tr, Entity e, ContourLu z)
     {
         // Outlines without an extension dictionary keep empty name and type.
         if (e.ExtensionDictionary.IsNull) return;
@@ -314,7 +314,7 @@ public class LecteurZones
     /// <summary>
     /// The stored type is upper-cased; a stored name is set here, so Nommer skips those zones.
     /// </summary>
-    private Zone Construire(Polyline2 p, string calque, string type)
+    private Zone Construire(ContourLu p, string calque, string type)
     {
         var z = new Zone
         {
