@@ -14,7 +14,7 @@ namespace BellaVel.Registre;
 public class Occurrence
 {
     public Entity Objet = null!;                  // BlockReference ou Entity (point de rattachement)
-    public string Kind;                           // local | bloc | etiquette
+    public string Kind;                           // local | equipement
     public string Type;
     public string Famille;
     public string Bloc = "";                      // nom du BlockReference (brut dessin)

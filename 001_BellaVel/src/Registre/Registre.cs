@@ -62,11 +62,11 @@ public static class Schema
     public const string CreeLe = "cree_le";
 
     // Valeurs de référence.
-    public const string KindEquipement = "equipement";
     /// <summary>
     /// KindEquipement has the same text as the "equipement" role that
     /// Vocabulaire.FamillesEquipement filters on.
     /// </summary>
+    public const string KindEquipement = "equipement";
     public const string KindLocal = "local";
     /// <summary>
     /// Presence states for a record's representation: presente or manquante.
