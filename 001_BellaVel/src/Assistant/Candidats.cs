@@ -15,7 +15,7 @@ namespace BellaVel.Assistant
     public class LigneBati
     {
         public string Calque, Bande;
-        public int N, Nom, Portes, BlocsMen;
+        public int N, ScoreNom, Portes, BlocsMen;
         public bool NomMixte, Imprimable, Retenu;
         public double Trait, Annot, Paral, Zone, Repete, PfxScore, Score;
         /// <summary>

@@ -352,8 +352,8 @@ public class Propositions
 
         // Familles de préfixe : un préfixe partagé par au moins 3 calques au nom reconnu prend
         // la moyenne de leurs scores de nom.
-        var pfxScore = Bati.Where(l => l.Nom != 0 && l.Pfx != "").GroupBy(l => l.Pfx)
-            .Where(g => g.Count() >= PrefixeFamilleMin).Select(g => (g.Key, moyenne: g.Average(l => l.Nom)))
+        var pfxScore = Bati.Where(l => l.ScoreNom != 0 && l.Pfx != "").GroupBy(l => l.Pfx)
+            .Where(g => g.Count() >= PrefixeFamilleMin).Select(g => (g.Key, moyenne: g.Average(l => l.ScoreNom)))
             .Where(x => Math.Abs(x.moyenne) >= PrefixeMoyenneMin).ToDictionary(x => x.Key, x => x.moyenne);
         // PfxScore must be set before Score, which reads it. For example, if BAT-MUR, BAT-CLOI and
         // BAT-POT all have a name score of 1, the family mean is 1, and every layer with prefix
@@ -412,7 +412,7 @@ public class Propositions
         string[] annot = { "TEXT", "MTEXT", "DIMENSION", "ARC_DIMENSION", "ATTRIB", "ATTDEF", "LEADER", "MULTILEADER", "TOLERANCE", "ACAD_TABLE" };
         var l = new LigneBati
         {
-            Calque = st.Nom, N = st.N, Nom = vocab.ScoreNom(st.Nom), NomMixte = vocab.NomMixte(st.Nom),
+            Calque = st.Nom, N = st.N, ScoreNom = vocab.ScoreNom(st.Nom), NomMixte = vocab.NomMixte(st.Nom),
             Imprimable = st.Imprimable, Portes = portes, BlocsMen = st.BlocsMenuiserie, Pfx = Prefixe(st.Nom),
             Trait = (double)traits.Sum(t => st.Type(t)) / nb,
             Annot = (double)annot.Sum(t => st.Type(t)) / nb,
@@ -445,8 +445,8 @@ public class Propositions
         // drawing, over the layer's entities that are not INSERTs.
         l.Repete = (double)st.EnBloc.Where(kv => lu.Instances.TryGetValue(kv.Key, out var c) && c >= BlocRepeteMin).Sum(kv => kv.Value) / horsInserts;
 
-        if (l.Nom > 0) l.Raisons.Add("nom de bâti");
-        else if (l.Nom < 0) l.Raisons.Add(l.NomMixte ? "nom mêlant bâti et hors bâti" : "nom hors bâti (annotation, équipement, mobilier…)");
+        if (l.ScoreNom > 0) l.Raisons.Add("nom de bâti");
+        else if (l.ScoreNom < 0) l.Raisons.Add(l.NomMixte ? "nom mêlant bâti et hors bâti" : "nom hors bâti (annotation, équipement, mobilier…)");
         // PartMin is the threshold for the parallel-face, annotation and repeated-block reasons.
         // Score uses the same value.
         if (l.Paral >= PartMin) l.Raisons.Add($"faces parallèles de mur : {l.Paral:P0}");
@@ -470,9 +470,9 @@ public class Propositions
     private static double Score(LigneBati l)
     {
         double s = 0;
-        if (l.Nom >= 0) s += PoidsNomPos * l.Nom; else s -= l.NomMixte ? PoidsNomMixte : PoidsNomNeg;
+        if (l.ScoreNom >= 0) s += PoidsNomPos * l.ScoreNom; else s -= l.NomMixte ? PoidsNomMixte : PoidsNomNeg;
         var pfx = PoidsPrefixe * l.PfxScore;
-        if (l.Nom == 0 && pfx < 0) pfx = Math.Max(pfx, -PrefixePenaliteMaxNomNeutre);
+        if (l.ScoreNom == 0 && pfx < 0) pfx = Math.Max(pfx, -PrefixePenaliteMaxNomNeutre);
         s += pfx;
         s += PoidsParal * Math.Min(l.Paral / PartMin, 1);
         if (l.Pres != null) s += PoidsPres * Math.Min(l.Pres.Value / 0.5, 1);
@@ -480,7 +480,7 @@ public class Propositions
         s -= PoidsAnnot * l.Annot;
         // Repeated small blocks count against a layer only when nothing else speaks for walls: no
         // wall name, fewer than 3 swings, no door or window blocks.
-        if (l.Nom <= 0 && l.Portes < PortesMin && l.BlocsMen == 0) s -= PoidsRepete * l.Repete;
+        if (l.ScoreNom <= 0 && l.Portes < PortesMin && l.BlocsMen == 0) s -= PoidsRepete * l.Repete;
         // Copie du contour sans faces de mur : le tracé du local ne fait pas un mur.
         if (l.Exact >= CopieContourExactMin && l.Paral < CopieContourParalMax) s -= CopieContourPenalite;
         if (!l.Imprimable) s -= PenaliteNonImprimable;
@@ -495,14 +495,14 @@ public class Propositions
         foreach (var l in Bati) l.Couvre = Couverts(segs[l.Calque], points);
         var sur = new System.Collections.BitArray(points.Count);
         // Référence : les calques sûrs au nom de bâti.
-        foreach (var l in Bati.Where(l => l.Nom > 0 && l.Score >= BandeSure && l.Couvre != null)) sur.Or(l.Couvre);
+        foreach (var l in Bati.Where(l => l.ScoreNom > 0 && l.Score >= BandeSure && l.Couvre != null)) sur.Or(l.Couvre);
         // Candidates are every other layer still above 1.5. For example, with 1000 points and 50
         // covered outside the reference, the impact is 5 % and the layer gains 1 point.
-        foreach (var l in Bati.Where(l => !(l.Nom > 0 && l.Score >= BandeSure) && l.Score >= BandeExclue && l.Couvre != null))
+        foreach (var l in Bati.Where(l => !(l.ScoreNom > 0 && l.Score >= BandeSure) && l.Score >= BandeExclue && l.Couvre != null))
         {
             var impact = (double)Compter(new System.Collections.BitArray(l.Couvre).And(new System.Collections.BitArray(sur).Not())) / points.Count;
             l.Impact = impact;
-            if (impact < ImpactGainMin && l.Nom <= 0)
+            if (impact < ImpactGainMin && l.ScoreNom <= 0)
             { l.Score -= ImpactPenalite; l.Raisons.Add("ne borde aucun contour de plus que le bâti sûr"); }
             else if (impact >= ImpactGainBonus) { l.Score += ImpactBonus; l.Raisons.Add($"borde {impact:P0} de contour en plus du bâti sûr"); }
         }
@@ -585,7 +585,7 @@ public class Propositions
             else if (enbloc >= 0.5) f.Raisons.Add($"petits blocs répétés : {enbloc:P0} (mobilier, équipements)");
             // Le vocabulaire des réseaux et équipements passe avant le score de nom.
             else if (f.Genre == "fond" && voc != null && voc.Role != "annotation") f.Raisons.Add($"nom de {(voc.Role == "equipement" ? "réseau ou d'équipement" : voc.Role)} ({voc.Mot})");
-            else if (f.Genre == "fond" && l.Nom < 0) f.Raisons.Add("nom d'annotation, de réseau ou d'équipement");
+            else if (f.Genre == "fond" && l.ScoreNom < 0) f.Raisons.Add("nom d'annotation, de réseau ou d'équipement");
             else if (l.Exact >= CopieContourExactMin && l.Paral < CopieContourParalMax) f.Raisons.Add("posé sur les contours des locaux : copie des contours ou zones");
             else if (PartPieces(st, longueur) >= 0.5) f.Raisons.Add("surtout des polylignes fermées de la taille d'une pièce : zones ou contours, pas du fond");
             else if (bati.Count > 0 && longueur < 0.005 * longBati) f.Raisons.Add("trop peu de traits");
